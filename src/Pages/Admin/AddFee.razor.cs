@@ -13,10 +13,11 @@ using System.Text.Json;
 
 namespace GarlaTix.Client.Pages.Admin
 {
+    using Merchant = QuadeRio.Shared.Merchant;
     
     [Authorize(Roles = "Admin")]
     [Route("/admin/fees/new")]
-    [Route("/admin/fees/new/{merchantUID}")]
+    [Route("/admin/fees/new/{merchantUID:guid}")]
     
     public partial class AddFee
     {

@@ -27,7 +27,7 @@ namespace GarlaTix.Client.Pages.Admin
     /// then uploads a pending logo.
     /// </summary>
     [Authorize(Roles = "Admin")]
-    [Route("/admin/merchants/edit/{merchantUID}")]
+    [Route("/admin/merchants/edit/{merchantUID:guid}")]
     public class EditMerchant : ComponentBase
     {
         [Inject]

@@ -11,6 +11,7 @@ using System.Threading.Tasks;
 
 namespace GarlaTix.Client.Pages.Admin
 {
+    using Merchant = QuadeRio.Shared.Merchant;
     public partial class GridMerchants
     {
         [Inject]

@@ -177,6 +177,10 @@ namespace GarlaTix.Client.Shared.Pay
                     // The parent is told about the new method first, then fees are recalculated
                     // for it.
                     await PaymentMethodChange.InvokeAsync(PayMethod.ToString());
+                    // Validate and Submit clear the details of the method not chosen, so a method
+                    // chosen again after a failed attempt gets its details back.
+                    payInfo.cardInfo ??= new CardInfo();
+                    payInfo.achInfo ??= new ACHInfo();
                     await UpdatePaymentSummary();
 
             }
