@@ -44,14 +44,13 @@ public partial class GridEmails : ComponentBase
     }
 
     /// <summary>
-    /// The reload runs before the removal, so the grid's refresh does not follow it here; Remove
-    /// takes only the first matching address when duplicates exist.
+    /// Remove takes only the first matching address when duplicates exist.
     /// </summary>
     protected void GridDeleteButtonClick(string item)
     {
+        emails.Remove(item);
         StateHasChanged();
         grid0.Reload().Wait();
-        emails.Remove(item);
     }
 
     protected async Task Add()

@@ -40,9 +40,9 @@ namespace GarlaTix.Client.Pages.Admin
 
             merchants = await response.Content.ReadFromJsonAsync<List<Merchant>>();
 
-            // Count drives the pager. It is fetched without the filter, so it is the total of all
-            // merchants, not of the filtered rows.
-            merchantCount = await adminHttp.GetFromJsonAsync<int>("_api/Admin/Merchants/Count");
+            // Count drives the pager. It is fetched with the grid's filter, so it counts the
+            // filtered rows.
+            merchantCount = await adminHttp.GetFromJsonAsync<int>("_api/Admin/Merchants/Count?filter=" + System.Uri.EscapeDataString(args.Filter ?? ""));
         }
 
         protected async System.Threading.Tasks.Task RowSelect(Merchant args)

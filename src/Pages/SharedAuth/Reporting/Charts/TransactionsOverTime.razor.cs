@@ -139,8 +139,6 @@ namespace GarlaTix.Client.Pages.SharedAuth.Reporting.Charts
 
                         // Now add blank (0-value) data for any days in range that are missing
                         var iterator = minDate.Date;
-                        // Zero days are appended after the grouped days, so the list is not in
-                        // date order; the chart relies on the date axis to place them.
                         while (iterator.Date <= maxDate.Date)
                         {
                             if (chartData.Where(x => x.date.Date == iterator.Date).Count() == 0)
@@ -178,6 +176,9 @@ namespace GarlaTix.Client.Pages.SharedAuth.Reporting.Charts
                             iterator = iterator.AddDays(7);
                         }
                     }
+                    // The zero days and weeks were appended after the grouped ones; the line is
+                    // drawn in list order, so the points are put in date order.
+                    chartData = chartData.OrderBy(x => x.date).ToList();
                 }
             }
             catch (Exception ex)
