@@ -24,7 +24,8 @@ namespace QuadeRio.Shared
             {
                 return 0;
             }
-            return Math.Round(transFixedFee + payAmount * transPerFee / 100, 2, MidpointRounding.AwayFromZero);
+            // In decimal, so that a fee of exactly half a cent rounds up as it reads.
+            return (double)Math.Round((decimal)transFixedFee + (decimal)payAmount * (decimal)transPerFee / 100, 2, MidpointRounding.AwayFromZero);
         }
 
         /// <summary>

@@ -16,6 +16,7 @@ namespace GarlaTix.Tests
         {
             Assert.Equal(3.25, SharedFunctions.GetFee(100, 0.75, 2.5));
             Assert.Equal(0.34, SharedFunctions.GetFee(10.99, 0, 3.1));
+            Assert.Equal(0.45, SharedFunctions.GetFee(5, 0.30, 2.9));
             Assert.Equal(0, SharedFunctions.GetFee(0, 0.75, 2.5));
         }
 
