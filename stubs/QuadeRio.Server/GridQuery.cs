@@ -15,11 +15,26 @@ namespace QuadeRio.Server
 
     public static class GridQuery
     {
+        /// <summary>
+        /// Radzen's own filter text names CultureInfo, DateTimeStyles and DateTimeKind (date columns),
+        /// and its OrderBy may wrap a nested property in np(...), which the default config refuses.
+        /// </summary>
+        private static readonly ParsingConfig Config = NewConfig();
+
+        private static ParsingConfig NewConfig()
+        {
+            var config = new ParsingConfig { RestrictOrderByToPropertyOrField = false };
+            config.CustomTypeProvider = new System.Linq.Dynamic.Core.CustomTypeProviders.DefaultDynamicLinqCustomTypeProvider(config,
+                new List<Type> { typeof(System.Globalization.CultureInfo), typeof(System.Globalization.DateTimeStyles), typeof(DateTimeKind) });
+            return config;
+        }
+
         /// <summary>The rows that match the filter, in no particular order.</summary>
         public static IQueryable<T> Filtered<T>(IEnumerable<T> rows, GridArgs args)
         {
             var q = rows.AsQueryable();
-            return string.IsNullOrWhiteSpace(args?.Filter) ? q : q.Where(args.Filter);
+            // Named in full: the client's Radzen package brings a Where(string) extension of its own.
+            return string.IsNullOrWhiteSpace(args?.Filter) ? q : DynamicQueryableExtensions.Where(q, Config, args.Filter);
         }
 
         /// <summary>The filtered rows, ordered, then one page of them.</summary>
@@ -29,7 +44,7 @@ namespace QuadeRio.Server
             string order = string.IsNullOrWhiteSpace(args?.OrderBy) ? defaultOrder : args.OrderBy;
             if (!string.IsNullOrWhiteSpace(order))
             {
-                q = q.OrderBy(order);
+                q = DynamicQueryableExtensions.OrderBy(q, Config, order);
             }
             if (args?.Skip > 0)
             {

@@ -1,5 +1,7 @@
 // Stands in for the missing QuadeRio API server: the payment service behind the public
 // (_api/pub/Payments/Pay/) and the signed-in (_api/shared/Payments/Pay/) payment calls.
+using AspNetCoreRateLimit;
+using Microsoft.Extensions.Options;
 using QuadeRio.Shared;
 
 namespace QuadeRio.Server
@@ -9,12 +11,18 @@ namespace QuadeRio.Server
         private readonly Store store;
         private readonly PaymentGateway gateway;
         private readonly ILogger<Payments> log;
+        private readonly IIpPolicyStore policies;
+        private readonly IpRateLimitOptions limits;
+        private readonly IHttpContextAccessor http;
 
-        public Payments(Store store, PaymentGateway gateway, ILogger<Payments> log)
+        public Payments(Store store, PaymentGateway gateway, ILogger<Payments> log, IIpPolicyStore policies, IOptions<IpRateLimitOptions> limits, IHttpContextAccessor http)
         {
             this.store = store;
             this.gateway = gateway;
             this.log = log;
+            this.policies = policies;
+            this.limits = limits.Value;
+            this.http = http;
         }
 
         /// <summary>
@@ -42,6 +50,10 @@ namespace QuadeRio.Server
             if (refusal != null)
             {
                 log.LogWarning("Payment refused for merchant {MerchantUID} from {IpAddress}: {Reason}", p?.merchantInfo?.MerchantUID, ipAddress, refusal);
+                if (m != null && amount < min)
+                {
+                    FlagAbuse(ipAddress, "a payment below the merchant's minimum");
+                }
                 return new TransactionPubInfo { response_message = refusal };
             }
 
@@ -91,9 +103,46 @@ namespace QuadeRio.Server
                 t.TransactionUID, m.MerchantUID, ipAddress, method, SharedFunctions.formatCur(t.TotalAmount), t.TransactionStatus,
                 answer.Approved ? "" : " (" + answer.Reason + ")");
 
+            DateTime hourAgo = DateTime.Now.AddHours(-1);
+            if (!answer.Approved && store.Read(d => d.Transactions.Count(x => x.TransactionStatus == "DECLINED" && x.dtTransactionTimeStamp >= hourAgo
+                && x.Customer?.ipAddress == t.Customer.ipAddress)) >= 3)
+            {
+                FlagAbuse(ipAddress, "3 declined payments within an hour");
+            }
+
             var result = store.GetTransaction(t.TransactionUID);
             result.response_message = "Success";
             return result;
+        }
+
+        /// <summary>
+        /// A public payment from this IP looks like abuse (the IP rate limits page lists when): the
+        /// first offense limits its public payments to 3 per hour, the second to 3 per day. The
+        /// virtual terminal's payments are never flagged.
+        /// </summary>
+        private void FlagAbuse(string ip, string why)
+        {
+            if (string.IsNullOrEmpty(ip) || http.HttpContext?.Request.Path.StartsWithSegments("/_api/pub") != true)
+            {
+                return;
+            }
+            const string pay = "*:/_api/pub/Payments/Pay";
+            string period = null;
+            IpRules.Change(policies, limits, list =>
+            {
+                var policy = list.FirstOrDefault(x => x.Ip == ip);
+                var rules = policy?.Rules ?? new List<RateLimitRule>();
+                period = new[] { "1h", "1d" }.FirstOrDefault(x => !rules.Any(r => r.Endpoint == pay && r.Period == x && r.Limit <= 3));
+                if (period != null)
+                {
+                    rules.Add(new RateLimitRule { Endpoint = pay, Period = period, Limit = 3 });
+                    if (policy == null)
+                    {
+                        list.Add(new IpRateLimitPolicy { Ip = ip, Rules = rules });
+                    }
+                }
+            });
+            log.LogWarning("IP {IpAddress} flagged for abuse ({Why}): {Rule}", ip, why, period == null ? "already limited" : "3 payments per " + period);
         }
     }
 }

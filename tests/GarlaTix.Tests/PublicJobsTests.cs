@@ -60,6 +60,8 @@ namespace GarlaTix.Tests
             page.WaitForElement("#nameSearch").Change("No Such Shop");
             page.WaitForAssertion(() => Assert.Contains("Merchant not found, please try again", page.Markup), TimeSpan.FromSeconds(5));
 
+            // The masked box reads its typed value back from the browser.
+            ctx.JSInterop.Setup<string>("Radzen.getInputValue", _ => true).SetResult("(555) 345-6789");
             page.Find("#phoneSearch").Change("(555) 345-6789");
             page.WaitForAssertion(() => Assert.Contains("Maple Dental Care", page.Markup), TimeSpan.FromSeconds(5));
         }

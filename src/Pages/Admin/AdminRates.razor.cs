@@ -55,6 +55,7 @@ namespace GarlaTix.Client.Pages.Admin
         async Task OnCreateRow(Rate rate)
         {
             var response = await Http.PostAsJsonAsync<Rate>("_api/Admin/AddRate/", rate);
+            await loadData();
         }
 
         void EditRow(Rate rate)

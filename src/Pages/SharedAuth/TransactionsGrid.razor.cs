@@ -131,7 +131,7 @@ namespace GarlaTix.Client.Pages.SharedAuth
                         content.OpenElement(34, "div");
                         content.AddAttribute(35, "class", "col-md-3");
                         content.OpenElement(36, "div");
-                        content.AddAttribute(37, "style", "position:absolute; z-index:2;width:100%;padding-right:20px;");
+                        content.AddAttribute(37, "style", "position:absolute; z-index:3;width:100%;padding-right:20px;");
                         content.OpenComponent<RadzenCard>(38);
                         content.AddAttribute(39, "ChildContent", (RenderFragment)(panel =>
                         {
@@ -1020,7 +1020,7 @@ namespace GarlaTix.Client.Pages.SharedAuth
             try
             {
                 // This calls window.open through JS interop to show the print view in a new tab.
-                await JSRuntime.InvokeAsync<object>("open", new object[] { "/printreceipt/" + trans.TransactionUID.ToString(), "_blank" });
+                await JSRuntime.InvokeVoidAsync("open", new object[] { "/printreceipt/" + trans.TransactionUID.ToString(), "_blank" });
             }
             catch (Exception ex)
             {

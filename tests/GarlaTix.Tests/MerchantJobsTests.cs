@@ -1,0 +1,325 @@
+using System.Net.Http.Json;
+using AngleSharp.Dom;
+using Bunit;
+using GarlaTix.Client.Client.Pages.SharedAuth;
+using GarlaTix.Client.Pages.Merchant;
+using GarlaTix.Client.Pages.SharedAuth;
+using GarlaTix.Client.Pages.SharedAuth.Reporting;
+using Microsoft.AspNetCore.Components;
+using Microsoft.AspNetCore.Hosting;
+using Microsoft.AspNetCore.Mvc.Testing;
+using Microsoft.Extensions.DependencyInjection;
+using QuadeRio.Shared;
+using Xunit;
+
+namespace GarlaTix.Tests
+{
+    /// <summary>
+    /// The signed-in merchant jobs, each through the client's own page joined to the server. The
+    /// shared site's store is only read; a job that changes it runs on a site of its own.
+    /// </summary>
+    public class MerchantJobsTests : IClassFixture<Site>
+    {
+        public const string Sale3 = "7a000000-0000-4000-8000-000000000003", Sale8 = "7a000000-0000-4000-8000-000000000008";
+        private static readonly TimeSpan Wait = TimeSpan.FromSeconds(5);
+        private readonly Site site;
+
+        public MerchantJobsTests(Site site)
+        {
+            this.site = site;
+        }
+
+        /// <summary>Clicks the first element of the selector whose text passes the test, once it is there.</summary>
+        private static void ClickOn(IRenderedComponent<TestHost> page, string selector, Func<string, bool> text)
+        {
+            IElement e = null;
+            page.WaitForAssertion(() => e = page.FindAll(selector).First(x => text(x.TextContent)), Wait);
+            e.Click();
+        }
+
+        private static void Click(IRenderedComponent<TestHost> page, string text, string within = "") => ClickOn(page, within + " button", t => t.Contains(text));
+
+        private static void Choose(IRenderedComponent<TestHost> page, string text) => ClickOn(page, "li", t => t.Trim() == text);
+
+        /// <summary>Text with its white space collapsed.</summary>
+        private static string Flat(string text) => string.Join(" ", text.Split((char[])null, StringSplitOptions.RemoveEmptyEntries));
+
+        /// <summary>The text of the nodes, one space between the texts of elements.</summary>
+        private static string Words(IEnumerable<INode> nodes) => Flat(string.Join(" ", nodes.SelectMany(n => n.GetDescendantsAndSelf()).OfType<IText>().Select(t => t.Text)));
+
+        private static string Text(IRenderedComponent<TestHost> page) => Words(page.Nodes);
+
+        private static List<string> Rows(IRenderedComponent<TestHost> page, string within = "") =>
+            page.FindAll(within + " .rz-data-row").Select(r => Words(new[] { r })).ToList();
+
+        private static void WaitFor(IRenderedComponent<TestHost> page, string text) =>
+            page.WaitForAssertion(() => Assert.Contains(text, Text(page)), Wait);
+
+        /// <summary>Picks an item of the split button on the grid row that shows rowText.</summary>
+        private static void RowAction(IRenderedComponent<TestHost> page, string rowText, string action) =>
+            page.FindAll(".rz-data-row").First(r => r.TextContent.Contains(rowText)).QuerySelectorAll("li").First(li => li.TextContent.Contains(action)).Click();
+
+        /// <summary>A browser signed in by the login form: it carries the sign-in cookie, as for the CSV export.</summary>
+        private static async Task<HttpClient> Browser(Site site, string user)
+        {
+            var browser = site.CreateClient(new WebApplicationFactoryClientOptions { AllowAutoRedirect = false, HandleCookies = true });
+            if (user != null)
+            {
+                await browser.PostAsync("/Identity/Account/Login", new FormUrlEncodedContent(new Dictionary<string, string> { ["UserName"] = user, ["Password"] = Site.Passwords[user] }));
+            }
+            return browser;
+        }
+
+        public static PaymentFormInfo Card(Guid merchant, double amount) => new PaymentFormInfo
+        {
+            merchantInfo = new MerchantPubInfo { MerchantUID = merchant },
+            PayMethod = "Credit",
+            orderInfo = new OrderInfo { PayAmount = amount },
+            billingInfo = new BillingInfo { billToFirstName = "Ann", billToLastName = "Lee", billToEmail = "ann@example.com" },
+            cardInfo = new CardInfo { cardNumber = "4111111111111111", cardExpirationMonth = "12", cardExpirationYear = (DateTime.Today.Year + 1).ToString(), cardCVV = "123" }
+        };
+
+        private static IRenderedComponent<TestHost> Render<T>(BunitContext ctx, Action<ComponentParameterCollectionBuilder<T>> parameters = null) where T : IComponent =>
+            ctx.Render<TestHost>(p => p.AddChildContent(parameters ?? (_ => { })));
+
+        [Fact]
+        public async Task Terminal_pays_by_card_for_the_chosen_merchant_then_by_ACH_after_Start_a_new_Payment()
+        {
+            using var fresh = new Site();
+            await using var ctx = await fresh.ClientAsync(Site.Owner);
+            var page = Render<Terminal>(ctx);
+            WaitFor(page, "Select Merchant:");
+            Choose(page, "Sunrise Bakery");
+            WaitFor(page, "Fill Test Info");
+            Click(page, "Fill Test Info");
+            page.Find("input[name=cardExpirationYear]").Change((DateTime.Today.Year + 2).ToString());
+            page.Find("input[name=termsChbx]").Change(true);
+            Click(page, "Pay Now");
+            WaitFor(page, "Thank you for your payment");
+
+            Click(page, "Start a new Payment");
+            WaitFor(page, "Fill Test Info");
+            Click(page, "Fill Test Info");
+            Choose(page, "ACH");
+            page.Find("input[name=accountHolderName]").Change("Bob Smith");
+            page.Find("input[name=routingNumber]").Change("011000015");
+            page.Find("input[name=accountNumber]").Change("123456789");
+            Choose(page, "Checking");
+            page.Find("input[name=termsChbx]").Change(true);
+            Click(page, "Pay Now");
+            WaitFor(page, "Thank you for your payment");
+            WaitFor(page, "Payment Method: ACH");
+
+            await using var clerk = await site.ClientAsync(Site.Clerk);
+            var single = Render<Terminal>(clerk);
+            WaitFor(single, "Fill Test Info");
+            Assert.DoesNotContain("Select Merchant:", Text(single));
+        }
+
+        [Fact]
+        public async Task Transactions_grid_pages_sorts_ungroups_and_expands_a_sale_to_its_refunds()
+        {
+            await using var ctx = await site.ClientAsync(Site.Owner);
+            var page = Render<MerchantManageTransactions>(ctx);
+            WaitFor(page, "Displayed: 10 of 10");
+
+            Click(page, "expand_more");
+            page.WaitForAssertion(() => Assert.Contains(Rows(page), r => r.Contains("VOID")), Wait);
+
+            ClickOn(page, ".rz-column-title", t => t.Trim() == "Total");
+            page.WaitForAssertion(() => Assert.Contains("230009", Rows(page)[0]), Wait);
+
+            Click(page, "Settings");
+            page.WaitForElements(".rz-switch", Wait)[0].Click();
+            WaitFor(page, "Displayed: 12 of 12");
+            Assert.Contains(Rows(page), r => r.Contains("REFUND"));
+            page.FindAll(".rz-pager-next, .rz-paginator-next").First().Click();
+            page.WaitForAssertion(() => Assert.Equal(2, Rows(page).Count), Wait);
+        }
+
+        [Fact]
+        public async Task Transactions_grid_filters_by_each_column_and_Export_downloads_the_same_rows()
+        {
+            await using var ctx = await site.ClientAsync(Site.Owner);
+            var page = Render<MerchantManageTransactions>(ctx);
+            WaitFor(page, "Displayed: 10 of 10");
+            foreach (var (option, count) in new[] { ("Harbor Auto Repair", 3), ("ACH", 1), ("DECLINED", 1) })
+            {
+                Choose(page, option);
+                WaitFor(page, $"Displayed: {count} of 10");
+                Choose(page, option);
+                WaitFor(page, "Displayed: 10 of 10");
+            }
+            page.Find("thead input.rz-textbox").Change("Nguyen");
+            WaitFor(page, "Displayed: 2 of 10");
+
+            Click(page, "Export");
+            string export = new Uri(ctx.Services.GetRequiredService<NavigationManager>().Uri).PathAndQuery;
+            Assert.StartsWith("/Identity/Account/export?o=transactions&t=csv&f=", export);
+            Assert.Equal("/Identity/Account/Login", (await (await Browser(site, null)).GetAsync(export)).Headers.Location.AbsolutePath);
+            var csv = (await (await Browser(site, Site.Owner)).GetStringAsync(export)).Trim().Split("\r\n");
+            // Not grouped: both of Alice Nguyen's sales and the void of one of them.
+            Assert.Equal(4, csv.Length);
+            Assert.All(csv.Skip(1), line => Assert.Contains("Alice,Nguyen", line));
+        }
+
+        [Fact]
+        public async Task Transaction_link_opens_that_transaction_only_for_a_user_of_its_merchant()
+        {
+            await using var ctx = await site.ClientAsync(Site.Owner);
+            var page = Render<MerchantManageTransactions>(ctx, p => p.Add(x => x.transactionUID, Sale3));
+            WaitFor(page, "View Transaction");
+            WaitFor(page, "Carla Reyes");
+            WaitFor(page, "Previous Refunds: 1");
+
+            await using var clerk = await site.ClientAsync(Site.Clerk);
+            var other = Render<MerchantManageTransactions>(clerk, p => p.Add(x => x.transactionUID, Sale3));
+            WaitFor(other, "Something went wrong");
+            Assert.DoesNotContain("Carla Reyes", Text(other));
+        }
+
+        [Fact]
+        public async Task Row_actions_show_details_and_receipt_print_it_and_mail_it_to_customer_and_merchant()
+        {
+            var since = DateTime.Now.AddSeconds(-1);
+            await using var ctx = await site.ClientAsync(Site.Owner);
+            var page = Render<MerchantManageTransactions>(ctx);
+            WaitFor(page, "Displayed: 10 of 10");
+            RowAction(page, "230008", "View Details");
+            WaitFor(page, "Birthday order");
+            page.Find(".rz-dialog-titlebar-close").Click();
+
+            RowAction(page, "230008", "View Receipt");
+            Click(page, "Email Customer Receipt", ".rz-dialog");
+            WaitFor(page, "Customer Receipt Sent!");
+            Click(page, "Print", ".rz-dialog");
+            page.Find(".rz-dialog-titlebar-close").Click();
+            RowAction(page, "230008", "Print Receipt");
+            Assert.All(ctx.JSInterop.VerifyInvoke("open", 2), x => Assert.Equal("/printreceipt/" + Sale8, x.Arguments[0]));
+            RowAction(page, "230008", "Send Customer Receipt");
+            RowAction(page, "230008", "Send Merchant Receipt");
+            WaitFor(page, "Merchant Receipt Sent!");
+
+            var receipt = Render<PrintReceipt>(ctx, p => p.Add(x => x.transUID, Sale8));
+            WaitFor(receipt, "Emma Schultz");
+            WaitFor(receipt, "Approval Code");
+
+            string folder = Path.Combine(site.Services.GetRequiredService<IWebHostEnvironment>().ContentRootPath, "mail");
+            var to = Directory.GetFiles(folder).Where(f => File.GetLastWriteTime(f) >= since).Select(File.ReadAllText)
+                .Where(m => m.Contains(Sale8)).Select(m => m.Split("\r\n")[0]).OrderBy(x => x);
+            // Only the contact that takes receipt notifications gets the merchant's copy.
+            Assert.Equal(new[] { "To: emma.schultz@example.com", "To: emma.schultz@example.com", "To: orders@sunrisebakery.test" }, to);
+        }
+
+        [Fact]
+        public async Task Refund_Void_voids_an_unsettled_sale_and_after_Refresh_From_Terminal_refunds_part_then_the_rest()
+        {
+            using var fresh = new Site();
+            var api = fresh.ApiClient(await fresh.SignInAsync(Site.Owner));
+            var sale = await (await api.PostAsJsonAsync("/_api/shared/Payments/Pay/", Card(MerchantRulesTests.Harbor, 100))).Content.ReadFromJsonAsync<TransactionPubInfo>();
+            await using var ctx = await fresh.ClientAsync(Site.Owner);
+            var page = Render<MerchantManageTransactions>(ctx);
+            WaitFor(page, "Displayed: 11 of 11");
+            string Row(string text) => Rows(page).Single(r => r.Contains(text));
+
+            RowAction(page, "230009", "Refund/Void");
+            WaitFor(page, "Available to Void: $36.32");
+            Click(page, "Void", ".rz-dialog");
+            page.WaitForAssertion(() => Assert.Contains("¤36.32 | ¤0.00", Row("230009")), Wait);
+            Assert.DoesNotContain("Refund/Void", Row("230009"));
+
+            RowAction(page, sale.OrderID, "Refresh From Terminal");
+            page.WaitForAssertion(() => Assert.Contains("COMPLETE", Row(sale.OrderID)), Wait);
+            RowAction(page, sale.OrderID, "Refund/Void");
+            WaitFor(page, "Available to Refund: $102.75");
+            page.Find(".rz-dialog input[name=Amount]").Change("40");
+            Click(page, "Refund", ".rz-dialog");
+            page.WaitForAssertion(() => Assert.Contains("¤102.75 | ¤62.75", Row(sale.OrderID)), Wait);
+            RowAction(page, sale.OrderID, "Refund/Void");
+            WaitFor(page, "Available to Refund: $62.75");
+            Click(page, "Refund", ".rz-dialog");
+            page.WaitForAssertion(() => Assert.Contains("¤102.75 | ¤0.00", Row(sale.OrderID)), Wait);
+            Assert.DoesNotContain("Refund/Void", Row(sale.OrderID));
+        }
+
+        [Fact]
+        public async Task Dashboard_shows_cards_charts_and_a_grid_limited_to_the_chosen_merchants_and_timeframe()
+        {
+            await using var ctx = await site.ClientAsync(Site.Owner);
+            // The size the browser would measure for each chart.
+            ctx.JSInterop.Setup<Radzen.Blazor.Rendering.Rect>("Radzen.createChart", _ => true).SetResult(new Radzen.Blazor.Rendering.Rect { Width = 400, Height = 300 });
+            var page = Render<Dashboard>(ctx);
+            WaitFor(page, "Displayed: 10 of 10");
+            // Every seeded transaction of the owner's merchants is in the last 3 months.
+            WaitFor(page, "Total Transactions 13");
+            WaitFor(page, "Total Refunded -$20.00");
+            Assert.Contains("By Payment Method", Text(page));
+
+            Choose(page, "Sunrise Bakery");
+            WaitFor(page, "Total Transactions 4");
+            page.WaitForAssertion(() => Assert.All(Rows(page), r => Assert.Contains("Harbor Auto Repair", r)), Wait);
+            Choose(page, "This Month");
+            page.WaitForAssertion(() => Assert.Contains("Timeframe: This Month", Text(page)), Wait);
+        }
+
+        [Fact]
+        public async Task Statements_list_the_months_total_each_merchant_and_expand_to_its_transactions()
+        {
+            await using var ctx = await site.ClientAsync(Site.Clerk);
+            var page = Render<MonthlyStatement>(ctx);
+            WaitFor(page, "Custom Dates");
+            // Maple's seeded sales: 55 days ago settled, 18 days ago settled (ACH 1200 + 7 fee), 8 days ago declined.
+            var months = page.FindAll("li").Select(li => li.TextContent.Trim()).Where(t => t.Length == 8 && t[3] == ' ').ToList();
+            Assert.Equal(DateTime.Today.AddDays(-8).ToString("MMM yyyy"), months.First());
+            Assert.Equal(DateTime.Today.AddDays(-55).ToString("MMM yyyy"), months.Last());
+
+            Choose(page, DateTime.Today.AddDays(-18).ToString("MMM yyyy"));
+            page.WaitForAssertion(() => Assert.Contains("$1,200.00 $7.00 $1,207.00 Refunded: $0.00 Voided: $0.00", Rows(page).Single()), Wait);
+            page.Find(".rz-row-toggler").Click();
+            page.WaitForAssertion(() => Assert.Contains(Rows(page), r => r.Contains("230015") && r.Contains("Kara Lindqvist")), Wait);
+
+            Choose(page, "Custom Dates");
+            page.WaitForElements(".rz-datepicker input", Wait)[0].Change(DateTime.Today.AddDays(-60).ToString("MM/dd/yyyy h:mm tt"));
+            page.WaitForAssertion(() => Assert.Contains("$1,460.00 $14.84 $1,474.84", Rows(page)[0]), Wait);
+        }
+
+        [Fact]
+        public async Task Pay_settings_check_the_short_name_and_contacts_then_save_what_the_public_page_uses()
+        {
+            using var fresh = new Site();
+            await using var ctx = await fresh.ClientAsync(Site.Clerk);
+            var page = Render<MerchantPaySettings>(ctx);
+            WaitFor(page, "Maple Dental Care");
+            Assert.NotNull(page.Find("a[href='http://localhost/pay/mapledental']"));
+            page.WaitForAssertion(() => Assert.StartsWith("data:image/png;base64,iVBOR", page.Find("img[width='250px']").GetAttribute("src")), Wait);
+
+            page.Find("input[name=ShortName]").Change("harborauto");
+            page.WaitForAssertion(() => Assert.Contains("error_outline", page.Markup), Wait);
+            Click(page, "Save Changes");
+            WaitFor(page, "short name for URL not valid");
+            page.Find("input[name=ShortName]").Change("MapleSmiles");
+            page.WaitForAssertion(() => Assert.Contains("check_circle_outline", page.Markup), Wait);
+
+            Click(page, "Add Row");
+            page.WaitForAssertion(() => Assert.Equal(2, page.FindAll("tr.rz-datatable-edit input.rz-textbox").Count), Wait);
+            page.FindAll("tr.rz-datatable-edit input.rz-textbox")[1].Change("not-an-address");
+            Click(page, "Save Changes");
+            WaitFor(page, "invalid email contact");
+            page.FindAll("tr.rz-datatable-edit input.rz-textbox")[1].Change("billing@mapledental.test");
+            page.FindAll("tr.rz-datatable-edit")[0].QuerySelectorAll(".rz-chkbox-box")[1].Click();
+            Click(page, "Save Changes");
+            WaitFor(page, "At least one primary email contact required");
+            page.FindAll("tr.rz-datatable-edit")[0].QuerySelectorAll(".rz-chkbox-box")[1].Click();
+            page.Find("input[name=minChargeAmount]").Change("3");
+            Click(page, "Save Changes");
+            WaitFor(page, "Merchant Updated!");
+
+            var again = Render<MerchantPaySettings>(ctx);
+            WaitFor(again, "Maple Dental Care");
+            Assert.Equal("MapleSmiles", again.Find("input[name=ShortName]").GetAttribute("value"));
+            Assert.Contains("billing@mapledental.test", again.Markup);
+            var pub = await fresh.CreateClient().GetFromJsonAsync<MerchantPubInfo>("/_api/pub/Merchant/SearchByName?strSearch=maplesmiles");
+            Assert.Equal(3, pub.MerchantFPInfo.minChargeAmount);
+        }
+    }
+}
