@@ -1,4 +1,5 @@
 using System.Net.Http.Json;
+using AngleSharp.Dom;
 using Bunit;
 using GarlaTix.Client.Pages.Admin;
 using QuadeRio.Shared;
@@ -6,18 +7,13 @@ using Xunit;
 
 namespace GarlaTix.Tests
 {
+    using static PageActions;
+
     /// <summary>The admin jobs, each through the client's own page joined to the server, signed in as the seeded Admin.</summary>
     public class AdminJobsTests
     {
         public static readonly Guid Sunrise = Guid.Parse("3e7c0000-0000-4000-8000-000000000001");
         public static readonly Guid Maple = Guid.Parse("3e7c0000-0000-4000-8000-000000000003");
-        private static readonly TimeSpan Wait = TimeSpan.FromSeconds(5);
-
-        public static void Click(IRenderedComponent<TestHost> page, string text, string within = "") =>
-            page.FindAll(within + " button").First(b => b.TextContent.Contains(text)).Click();
-
-        private static List<string> Rows(IRenderedComponent<TestHost> page, string within = "") =>
-            page.FindAll(within + " .rz-data-row").Select(r => string.Join(" ", r.TextContent.Split((char[])null, StringSplitOptions.RemoveEmptyEntries))).ToList();
 
         /// <summary>Clicks a button of the row that shows the text, again after the next render if the page was re-rendering.</summary>
         private static void ClickRow(IRenderedComponent<TestHost> page, string text, string button) =>
@@ -73,6 +69,48 @@ namespace GarlaTix.Tests
             });
             page.WaitForAssertion(() => Assert.Equal(4, Rows(page).Count), Wait);
             Assert.Equal(4, grid.Instance.Count);
+        }
+
+        [Fact]
+        public async Task Merchant_form_adds_a_merchant_with_a_rate_made_from_the_form()
+        {
+            using var site = new Site();
+            await using var ctx = await site.ClientAsync(Site.Admin);
+            var page = ctx.Render<TestHost>(p => p.AddChildContent<EditMerchant>());
+            async Task Pick<TValue>(string name, Func<object, bool> item)
+            {
+                var box = page.FindComponents<Radzen.DropDownBase<TValue>>().First(d => d.Instance.Name == name);
+                await box.InvokeAsync(() => box.Instance.SelectItem(box.Instance.Data.Cast<object>().First(item)));
+            }
+
+            page.WaitForElement("input[name=CompanyName]", Wait).Change("Cedar Yoga");
+            // The phone mask reads the masked text back from the browser's input.
+            ctx.JSInterop.Setup<string>("Radzen.getInputValue", _ => true).SetResult("(555) 765-4321");
+            page.Find("input[name=Phone]").Change("(555) 765-4321");
+            page.Find("input[name=ShortName]").Change("cedaryoga");
+            page.WaitForAssertion(() => Assert.Contains("check_circle_outline", page.Markup), Wait);
+            await Pick<Guid>("AgentUID", a => ((Agent)a).AgentName == "Dana Whitfield");
+            await Pick<string>("Gateway", g => (string)g == "Nuvei");
+            page.WaitForElement("input[name=TerminalID]", Wait).Change("T-7788");
+            page.Find("input[name=SharedSecret]").Change("s3cret");
+            await Pick<Guid>("CreditRateUID", r => ((Rate)r).RateName == "Low Credit");
+            Click(page, "Add Row");
+            page.WaitForElement(".rz-data-row input", Wait).Change("owner@cedaryoga.test");
+
+            // The ACH rate is made in the AddRate dialog opened from the form, and picked on its close.
+            page.FindAll("button").Where(b => b.TextContent.Trim() == "add_circle_outline").ElementAt(1).Click();
+            page.WaitForElement(".rz-dialog input[name=RateName]", Wait).Change("Cedar ACH");
+            page.Find(".rz-dialog input[name=transFixedFee]").Change("0.75");
+            Click(page, "Save", ".rz-dialog");
+            page.WaitForAssertion(() => Assert.Contains(page.FindAll(".rz-dropdown-label"), l => l.TextContent == "Cedar ACH"), Wait);
+            Click(page, "Save");
+
+            await Eventually(async () =>
+            {
+                var m = (await Get<List<Merchant>>(site, "_api/Admin/GetMerchants/")).Single(x => x.ShortName == "cedaryoga");
+                Assert.Equal(("Cedar Yoga", "+1 (555) 765-4321", "T-7788", "Low Credit", "Cedar ACH", 0.75, "owner@cedaryoga.test"),
+                    (m.CompanyName, m.PhoneNumber, m.NuveiInfo.TerminalID, m.CreditRate.RateName, m.ACHRate.RateName, m.ACHRate.transFixedFee, m.EmailContacts.Single(e => e.primaryContact).emailAddress));
+            });
         }
 
         [Fact]

@@ -14,6 +14,8 @@ using Xunit;
 
 namespace GarlaTix.Tests
 {
+    using static PageActions;
+
     /// <summary>
     /// The signed-in merchant jobs, each through the client's own page joined to the server. The
     /// shared site's store is only read; a job that changes it runs on a site of its own.
@@ -21,39 +23,12 @@ namespace GarlaTix.Tests
     public class MerchantJobsTests : IClassFixture<Site>
     {
         public const string Sale3 = "7a000000-0000-4000-8000-000000000003", Sale8 = "7a000000-0000-4000-8000-000000000008";
-        private static readonly TimeSpan Wait = TimeSpan.FromSeconds(5);
         private readonly Site site;
 
         public MerchantJobsTests(Site site)
         {
             this.site = site;
         }
-
-        /// <summary>Clicks the first element of the selector whose text passes the test, once it is there.</summary>
-        private static void ClickOn(IRenderedComponent<TestHost> page, string selector, Func<string, bool> text)
-        {
-            IElement e = null;
-            page.WaitForAssertion(() => e = page.FindAll(selector).First(x => text(x.TextContent)), Wait);
-            e.Click();
-        }
-
-        private static void Click(IRenderedComponent<TestHost> page, string text, string within = "") => ClickOn(page, within + " button", t => t.Contains(text));
-
-        private static void Choose(IRenderedComponent<TestHost> page, string text) => ClickOn(page, "li", t => t.Trim() == text);
-
-        /// <summary>Text with its white space collapsed.</summary>
-        private static string Flat(string text) => string.Join(" ", text.Split((char[])null, StringSplitOptions.RemoveEmptyEntries));
-
-        /// <summary>The text of the nodes, one space between the texts of elements.</summary>
-        private static string Words(IEnumerable<INode> nodes) => Flat(string.Join(" ", nodes.SelectMany(n => n.GetDescendantsAndSelf()).OfType<IText>().Select(t => t.Text)));
-
-        private static string Text(IRenderedComponent<TestHost> page) => Words(page.Nodes);
-
-        private static List<string> Rows(IRenderedComponent<TestHost> page, string within = "") =>
-            page.FindAll(within + " .rz-data-row").Select(r => Words(new[] { r })).ToList();
-
-        private static void WaitFor(IRenderedComponent<TestHost> page, string text) =>
-            page.WaitForAssertion(() => Assert.Contains(text, Text(page)), Wait);
 
         /// <summary>Picks an item of the split button on the grid row that shows rowText.</summary>
         private static void RowAction(IRenderedComponent<TestHost> page, string rowText, string action) =>

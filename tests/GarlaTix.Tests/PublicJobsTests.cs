@@ -8,6 +8,8 @@ using Xunit;
 
 namespace GarlaTix.Tests
 {
+    using static PageActions;
+
     /// <summary>The public jobs: find a merchant, pay it by card or ACH, read the terms; and signing in.</summary>
     public class PublicJobsTests : IClassFixture<Site>
     {
@@ -19,13 +21,6 @@ namespace GarlaTix.Tests
         {
             this.site = site;
         }
-
-        private static void Click(IRenderedComponent<TestHost> page, string text) =>
-            page.FindAll("button").First(b => b.TextContent.Contains(text)).Click();
-
-        /// <summary>Picks an item of a dropdown by its text.</summary>
-        private static void Choose(IRenderedComponent<TestHost> page, string text) =>
-            page.FindAll("li").First(li => li.TextContent.Trim() == text).Click();
 
         /// <summary>Fills the payment form with its own test values, then the amount and the terms.</summary>
         private static void FillForm(IRenderedComponent<TestHost> page, string amount)

@@ -1,0 +1,37 @@
+using AngleSharp.Dom;
+using Bunit;
+using Xunit;
+
+namespace GarlaTix.Tests
+{
+    /// <summary>What a user does on a rendered page, and what the page shows, for the job tests.</summary>
+    public static class PageActions
+    {
+        public static readonly TimeSpan Wait = TimeSpan.FromSeconds(5);
+
+        /// <summary>Clicks the first element of the selector whose text passes the test, once it is there.</summary>
+        public static void ClickOn(IRenderedComponent<TestHost> page, string selector, Func<string, bool> text)
+        {
+            IElement e = null;
+            page.WaitForAssertion(() => e = page.FindAll(selector).First(x => text(x.TextContent)), Wait);
+            e.Click();
+        }
+
+        public static void Click(IRenderedComponent<TestHost> page, string text, string within = "") => ClickOn(page, within + " button", t => t.Contains(text));
+
+        /// <summary>Picks an item of a dropdown by its text.</summary>
+        public static void Choose(IRenderedComponent<TestHost> page, string text) => ClickOn(page, "li", t => t.Trim() == text);
+
+        /// <summary>The text of the nodes, one space between the texts of elements.</summary>
+        public static string Words(IEnumerable<INode> nodes) =>
+            string.Join(" ", nodes.SelectMany(n => n.GetDescendantsAndSelf()).OfType<IText>().SelectMany(t => t.Text.Split((char[])null, StringSplitOptions.RemoveEmptyEntries)));
+
+        public static string Text(IRenderedComponent<TestHost> page) => Words(page.Nodes);
+
+        public static List<string> Rows(IRenderedComponent<TestHost> page, string within = "") =>
+            page.FindAll(within + " .rz-data-row").Select(r => Words(new[] { r })).ToList();
+
+        public static void WaitFor(IRenderedComponent<TestHost> page, string text) =>
+            page.WaitForAssertion(() => Assert.Contains(text, Text(page)), Wait);
+    }
+}
