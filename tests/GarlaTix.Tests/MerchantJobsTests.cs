@@ -67,7 +67,7 @@ namespace GarlaTix.Tests
             Choose(page, "Sunrise Bakery");
             WaitFor(page, "Fill Test Info");
             Click(page, "Fill Test Info");
-            page.Find("input[name=cardExpirationYear]").Change((DateTime.Today.Year + 2).ToString());
+            page.WaitForElement("input[name=cardExpirationYear]", Wait).Change((DateTime.Today.Year + 2).ToString());
             page.Find("input[name=termsChbx]").Change(true);
             Click(page, "Pay Now");
             WaitFor(page, "Thank you for your payment");
@@ -76,7 +76,7 @@ namespace GarlaTix.Tests
             WaitFor(page, "Fill Test Info");
             Click(page, "Fill Test Info");
             Choose(page, "ACH");
-            page.Find("input[name=accountHolderName]").Change("Bob Smith");
+            page.WaitForElement("input[name=accountHolderName]", Wait).Change("Bob Smith");
             page.Find("input[name=routingNumber]").Change("011000015");
             page.Find("input[name=accountNumber]").Change("123456789");
             Choose(page, "Checking");

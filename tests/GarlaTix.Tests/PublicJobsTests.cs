@@ -25,9 +25,9 @@ namespace GarlaTix.Tests
         /// <summary>Fills the payment form with its own test values, then the amount and the terms.</summary>
         private static void FillForm(IRenderedComponent<TestHost> page, string amount)
         {
-            page.WaitForAssertion(() => Assert.Contains("Fill Test Info", page.Markup), TimeSpan.FromSeconds(5));
+            WaitFor(page, "Fill Test Info");
             Click(page, "Fill Test Info");
-            page.Find("input[name=cardExpirationYear]").Change((DateTime.Today.Year + 2).ToString());
+            page.WaitForElement("input[name=cardExpirationYear]", Wait).Change((DateTime.Today.Year + 2).ToString());
             page.Find("input[name=PayAmount]").Change(amount);
             page.Find("input[name=termsChbx]").Change(true);
         }
@@ -38,12 +38,12 @@ namespace GarlaTix.Tests
             await using var ctx = await site.ClientAsync();
             var page = ctx.Render<TestHost>(p => p.AddChildContent<GarlaTix.Client.Pages.Index>());
 
-            page.WaitForElement("#nameSearch").Change("Sunrise Bakery");
+            page.WaitForElement("#nameSearch", Wait).Change("Sunrise Bakery");
             FillForm(page, "100");
-            page.WaitForAssertion(() => Assert.Contains("$103.20", page.Markup));
+            WaitFor(page, "$103.20");
             Click(page, "Pay Now");
 
-            page.WaitForAssertion(() => Assert.Contains("Thank you for your payment", page.Markup), TimeSpan.FromSeconds(5));
+            WaitFor(page, "Thank you for your payment");
         }
 
         [Fact]
@@ -52,13 +52,13 @@ namespace GarlaTix.Tests
             await using var ctx = await site.ClientAsync();
             var page = ctx.Render<TestHost>(p => p.AddChildContent<GarlaTix.Client.Pages.Index>());
 
-            page.WaitForElement("#nameSearch").Change("No Such Shop");
-            page.WaitForAssertion(() => Assert.Contains("Merchant not found, please try again", page.Markup), TimeSpan.FromSeconds(5));
+            page.WaitForElement("#nameSearch", Wait).Change("No Such Shop");
+            WaitFor(page, "Merchant not found, please try again");
 
             // The masked box reads its typed value back from the browser.
             ctx.JSInterop.Setup<string>("Radzen.getInputValue", _ => true).SetResult("(555) 345-6789");
             page.Find("#phoneSearch").Change("(555) 345-6789");
-            page.WaitForAssertion(() => Assert.Contains("Maple Dental Care", page.Markup), TimeSpan.FromSeconds(5));
+            WaitFor(page, "Maple Dental Care");
         }
 
         [Fact]
@@ -69,19 +69,19 @@ namespace GarlaTix.Tests
             FillForm(page, "50");
             page.Find("input[name=cardNumber]").Change("4005510000000014");
             Click(page, "Pay Now");
-            page.WaitForAssertion(() => Assert.Contains("Sorry, your payment was declined", page.Markup), TimeSpan.FromSeconds(5));
+            WaitFor(page, "Sorry, your payment was declined");
 
             page = ctx.Render<TestHost>(p => p.AddChildContent<Pay>(c => c.Add(x => x.shortname, "sunrisebakery")));
             FillForm(page, "50");
             Choose(page, "ACH");
-            page.Find("input[name=accountHolderName]").Change("Bob Smith");
+            page.WaitForElement("input[name=accountHolderName]", Wait).Change("Bob Smith");
             page.Find("input[name=routingNumber]").Change("011000015");
             page.Find("input[name=accountNumber]").Change("123456789");
             Choose(page, "Checking");
             // ACH's fee: one dollar plus half a percent.
-            page.WaitForAssertion(() => Assert.Contains("$51.25", page.Markup));
+            WaitFor(page, "$51.25");
             Click(page, "Pay Now");
-            page.WaitForAssertion(() => Assert.Contains("Thank you for your payment", page.Markup), TimeSpan.FromSeconds(5));
+            WaitFor(page, "Thank you for your payment");
         }
 
         [Fact]
