@@ -211,12 +211,8 @@ namespace QuadeRio.Server
             return !Valid(gateway) ? "Enter the gateway details"
                 : !known ? "Choose an agent, a credit rate and an ACH rate"
                 : !FieldEnums.MerchantStatus.Contains(m.MerchantStatus) ? "Choose the merchant status"
-                : !SharedApi.ShortNameFree(store, m.ShortName, m.MerchantUID) ? "The short name must be letters and digits only and not used by another merchant"
-                : m.MerchantFPInfo == null || m.MerchantFPInfo.minChargeAmount < 0 ? "Enter the fraud prevention settings"
-                : m.EmailContacts == null || m.EmailContacts.Count(x => x.primaryContact) != 1 || !m.EmailContacts.All(Valid)
-                    ? "Every e-mail contact needs a valid address, and exactly one must be the primary contact"
-                : m.Fees != null && !m.Fees.All(x => Valid(x) && FieldEnums.FeeFrequencies.Contains(x.FeeFrequency)) ? "Every fee needs a name and a frequency"
-                : null;
+                : SharedApi.SettingsRefusal(store, m.ShortName, m.MerchantUID, m.MerchantFPInfo, m.EmailContacts)
+                ?? (m.Fees != null && !m.Fees.All(x => Valid(x) && FieldEnums.FeeFrequencies.Contains(x.FeeFrequency)) ? "Every fee needs a name and a frequency" : null);
         }
 
         private static string RateRefusal(Store store, Rate r, bool adding)

@@ -134,20 +134,20 @@ namespace QuadeRio.Server
             {
                 return errors.First().ErrorMessage;
             }
-            if (!ShortNameFree(store, p.ShortName, p.MerchantUID))
-            {
-                return "The short name must be letters and digits only and not used by another merchant";
-            }
-            if (p.MerchantFPInfo == null || p.MerchantFPInfo.minChargeAmount < 0)
-            {
-                return "Enter the fraud prevention settings";
-            }
-            if (p.EmailContacts == null || p.EmailContacts.Count(x => x.primaryContact) != 1
-                || !p.EmailContacts.All(x => Validator.TryValidateObject(x, new ValidationContext(x), null, true)))
-            {
-                return "Every e-mail contact needs a valid address, and exactly one must be the primary contact";
-            }
-            return null;
+            return SettingsRefusal(store, p.ShortName, p.MerchantUID, p.MerchantFPInfo, p.EmailContacts);
+        }
+
+        /// <summary>
+        /// Why the settings that both merchant forms edit (short name, fraud prevention, e-mail
+        /// contacts) cannot be saved, or null when they can.
+        /// </summary>
+        public static string SettingsRefusal(Store store, string shortName, Guid merchantUID, MerchantFPInfo fpInfo, List<MerchantEmailContact> contacts)
+        {
+            return !ShortNameFree(store, shortName, merchantUID) ? "The short name must be letters and digits only and not used by another merchant"
+                : fpInfo == null || fpInfo.minChargeAmount < 0 ? "Enter the fraud prevention settings"
+                : contacts == null || contacts.Count(x => x.primaryContact) != 1 || !contacts.All(x => Validator.TryValidateObject(x, new ValidationContext(x), null, true))
+                    ? "Every e-mail contact needs a valid address, and exactly one must be the primary contact"
+                : null;
         }
     }
 }

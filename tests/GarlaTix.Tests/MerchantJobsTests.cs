@@ -75,11 +75,7 @@ namespace GarlaTix.Tests
             Click(page, "Start a new Payment");
             WaitFor(page, "Fill Test Info");
             Click(page, "Fill Test Info");
-            Choose(page, "ACH");
-            page.WaitForElement("input[name=accountHolderName]", Wait).Change("Bob Smith");
-            page.Find("input[name=routingNumber]").Change("011000015");
-            page.Find("input[name=accountNumber]").Change("123456789");
-            Choose(page, "Checking");
+            FillAch(page);
             page.Find("input[name=termsChbx]").Change(true);
             Click(page, "Pay Now");
             WaitFor(page, "Thank you for your payment");

@@ -22,6 +22,16 @@ namespace GarlaTix.Tests
         /// <summary>Picks an item of a dropdown by its text.</summary>
         public static void Choose(IRenderedComponent<TestHost> page, string text) => ClickOn(page, "li", t => t.Trim() == text);
 
+        /// <summary>Chooses ACH on a payment form and fills in a bank account the gateway approves.</summary>
+        public static void FillAch(IRenderedComponent<TestHost> page)
+        {
+            Choose(page, "ACH");
+            page.WaitForElement("input[name=accountHolderName]", Wait).Change("Bob Smith");
+            page.Find("input[name=routingNumber]").Change("011000015");
+            page.Find("input[name=accountNumber]").Change("123456789");
+            Choose(page, "Checking");
+        }
+
         /// <summary>The text of the nodes, one space between the texts of elements.</summary>
         public static string Words(IEnumerable<INode> nodes) =>
             string.Join(" ", nodes.SelectMany(n => n.GetDescendantsAndSelf()).OfType<IText>().SelectMany(t => t.Text.Split((char[])null, StringSplitOptions.RemoveEmptyEntries)));

@@ -73,11 +73,7 @@ namespace GarlaTix.Tests
 
             page = ctx.Render<TestHost>(p => p.AddChildContent<Pay>(c => c.Add(x => x.shortname, "sunrisebakery")));
             FillForm(page, "50");
-            Choose(page, "ACH");
-            page.WaitForElement("input[name=accountHolderName]", Wait).Change("Bob Smith");
-            page.Find("input[name=routingNumber]").Change("011000015");
-            page.Find("input[name=accountNumber]").Change("123456789");
-            Choose(page, "Checking");
+            FillAch(page);
             // ACH's fee: one dollar plus half a percent.
             WaitFor(page, "$51.25");
             Click(page, "Pay Now");
