@@ -106,6 +106,9 @@ namespace GarlaTix.Tests
             Assert.Contains(Rows(page), r => r.Contains("REFUND"));
             page.FindAll(".rz-pager-next, .rz-paginator-next").First().Click();
             page.WaitForAssertion(() => Assert.Equal(2, Rows(page).Count), Wait);
+            // A new page size starts again from the first page.
+            Choose(page, "20");
+            page.WaitForAssertion(() => Assert.Equal(12, Rows(page).Count), Wait);
         }
 
         [Fact]
@@ -252,6 +255,29 @@ namespace GarlaTix.Tests
             Choose(page, "Custom Dates");
             page.WaitForElements(".rz-datepicker input", Wait)[0].Change(DateTime.Today.AddDays(-60).ToString("MM/dd/yyyy h:mm tt"));
             page.WaitForAssertion(() => Assert.Contains("$1,460.00 $14.84 $1,474.84", Rows(page)[0]), Wait);
+        }
+
+        [Fact]
+        public async Task Statements_detail_grids_of_two_expanded_merchants_each_keep_their_own_transactions()
+        {
+            await using var ctx = await site.ClientAsync(Site.Owner);
+            var page = Render<MonthlyStatement>(ctx);
+            Choose(page, "Custom Dates");
+            page.WaitForElements(".rz-datepicker input", Wait)[0].Change(DateTime.Today.AddDays(-90).ToString("MM/dd/yyyy h:mm tt"));
+            page.WaitForAssertion(() => Assert.Equal(new[] { "Sunrise Bakery", "Harbor Auto Repair" }, Rows(page).Select(r => r.Split(" $")[0])), Wait);
+            page.FindAll(".rz-row-toggler")[0].Click();
+            page.WaitForElement(".rz-expanded-row-content .rz-data-row", Wait);
+            page.FindAll(".rz-row-toggler")[1].Click();
+            page.WaitForAssertion(() => Assert.Equal(2, page.FindAll(".rz-expanded-row-content .rz-data-row").Select(r => r.Closest(".rz-expanded-row-content")).Distinct().Count()), Wait);
+            // Sunrise's orders are 230001 to 230009, Harbor's 230010 to 230013.
+            // Sorted by Total, Sunrise's grid starts with 230009 ($36.32) and 230006 ($49.69).
+            ClickOn(page, ".rz-expanded-row-content .rz-column-title", t => t.Trim() == "Total");
+            page.WaitForAssertion(() =>
+            {
+                var sunrise = page.FindAll(".rz-expanded-row-content")[0].QuerySelectorAll(".rz-data-row");
+                Assert.Contains("230006", sunrise[1].TextContent);
+                Assert.All(sunrise, r => Assert.Contains("23000", r.TextContent));
+            }, Wait);
         }
 
         [Fact]

@@ -106,7 +106,7 @@ namespace GarlaTix.Client.Pages.SharedAuth
                     content.AddAttribute(20, "Style", "width: 75px; vertical-align: middle;padding-right:10px;");
                     content.AddAttribute(21, "Change", EventCallback.Factory.Create<object>(this, new Func<Task>(OnPageSizeChange)));
                     // The page size is bound two ways to options.pageSize, and the Change handler
-                    // reloads the grid.
+                    // reloads the grid from its first page.
                     content.AddAttribute(22, "Value", (object)options.pageSize);
                     content.AddAttribute(23, "ValueChanged", EventCallback.Factory.Create<int>(this, value => { options.pageSize = value; }));
                     content.AddAttribute(24, "ValueExpression", (Expression<Func<int>>)(() => options.pageSize));
@@ -1125,11 +1125,11 @@ namespace GarlaTix.Client.Pages.SharedAuth
 
         /// <summary>
         /// The dropdown has already written the new size into options.pageSize through
-        /// ValueChanged. The reload makes the grid fetch a page of that size.
+        /// ValueChanged. The grid goes back to its first page and fetches a page of that size.
         /// </summary>
         private async Task OnPageSizeChange()
         {
-            await grid0.Reload();
+            await grid0.GoToPage(0, true);
         }
     }
 }

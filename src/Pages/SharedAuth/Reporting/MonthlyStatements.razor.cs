@@ -56,7 +56,6 @@ namespace GarlaTix.Client.Pages.SharedAuth.Reporting
         private timeframeSelect selectedTimeframe;
         private timeframeSelect customTimeframe;
 
-        private string detailFilterString;
         private int merchCount;
 
         protected override void BuildRenderTree(RenderTreeBuilder builder)
@@ -143,11 +142,10 @@ namespace GarlaTix.Client.Pages.SharedAuth.Reporting
                     content.AddAttribute(43, "FilterMode", FilterMode.Advanced);
                     content.AddAttribute(44, "FilterCaseSensitivity", FilterCaseSensitivity.CaseInsensitive);
                     content.AddAttribute(45, "ExpandMode", DataGridExpandMode.Multiple);
-                    content.AddAttribute(46, "RowExpand", EventCallback.Factory.Create<MerchantStatement>(this, new Action<MerchantStatement>(RowExpand)));
                     content.AddAttribute(47, "Template", (RenderFragment<MerchantStatement>)(statement => detail =>
                     {
                         detail.OpenComponent<TransactionsGrid>(48);
-                        detail.AddAttribute(49, "PermFilterString", detailFilterString);
+                        detail.AddAttribute(49, "PermFilterString", DetailFilterString(statement));
                         detail.AddAttribute(50, "options", gridOptions);
                         detail.CloseComponent();
                     }));
@@ -367,23 +365,23 @@ namespace GarlaTix.Client.Pages.SharedAuth.Reporting
             }
         }
 
-        private void RowExpand(MerchantStatement statement)
+        private string DetailFilterString(MerchantStatement statement)
         {
             try
             {
-                // One filter string serves every expanded row's detail grid. It is rebuilt on each
-                // expand from the current timeframe and the expanded merchant, using the same date
-                // range as LoadData.
-                detailFilterString = "(dtTransactionTimeStamp >= DateTime(\"" + selectedTimeframe.startDate.ToString("u") + "\") and dtTransactionTimeStamp < DateTime(\"" + selectedTimeframe.endDate.ToString("u") + "\"))";
+                // Each expanded row's detail grid gets its own filter string, built from the current
+                // timeframe and that row's merchant, using the same date range as LoadData.
+                var detailFilterString = "(dtTransactionTimeStamp >= DateTime(\"" + selectedTimeframe.startDate.ToString("u") + "\") and dtTransactionTimeStamp < DateTime(\"" + selectedTimeframe.endDate.ToString("u") + "\"))";
                 // Narrows the detail grid to the expanded merchant by its UID.
                 detailFilterString += " and (MerchantUID == Guid(\"" + statement.MerchantUID.ToString() + "\"))";
-
+                return detailFilterString;
             }
             catch (Exception e)
             {
-                // RowExpand is synchronous, so the error handler's task is waited on here instead
-                // of awaited.
+                // The template calls this synchronously, so the error handler's task is waited on
+                // here instead of awaited.
                 error.HandleUnknownError(e, true).Wait();
+                return null;
             }
         }
 
