@@ -266,9 +266,9 @@ namespace GarlaTix.Tests
             page.WaitForElements(".rz-datepicker input", Wait)[0].Change(DateTime.Today.AddDays(-90).ToString("MM/dd/yyyy h:mm tt"));
             page.WaitForAssertion(() => Assert.Equal(new[] { "Sunrise Bakery", "Harbor Auto Repair" }, Rows(page).Select(r => r.Split(" $")[0])), Wait);
             page.FindAll(".rz-row-toggler")[0].Click();
-            page.WaitForElement(".rz-expanded-row-content .rz-data-row", Wait);
+            WaitFor(page, "Displayed: 7 of 7");
             page.FindAll(".rz-row-toggler")[1].Click();
-            page.WaitForAssertion(() => Assert.Equal(2, page.FindAll(".rz-expanded-row-content .rz-data-row").Select(r => r.Closest(".rz-expanded-row-content")).Distinct().Count()), Wait);
+            WaitFor(page, "Displayed: 3 of 3");
             // Sunrise's orders are 230001 to 230009, Harbor's 230010 to 230013.
             // Sorted by Total, Sunrise's grid starts with 230009 ($36.32) and 230006 ($49.69).
             ClickOn(page, ".rz-expanded-row-content .rz-column-title", t => t.Trim() == "Total");

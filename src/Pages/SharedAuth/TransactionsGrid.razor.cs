@@ -657,11 +657,17 @@ namespace GarlaTix.Client.Pages.SharedAuth
 
                 // load transactions from API:
                 var response = await sharedHttp.PostAsJsonAsync("/_api/shared/Transactions/Query/" + options.groupTransactions.ToString(), args);
-                transactions = await response.Content.ReadFromJsonAsync<List<TransactionPubInfo>>();
+                var loaded = await response.Content.ReadFromJsonAsync<List<TransactionPubInfo>>();
 
                 // load count from API:
                 response = await sharedHttp.PostAsJsonAsync("_api/shared/Transactions/QueryCount/" + options.groupTransactions.ToString(), args);
-                transCount = await response.ReadAsync<int>();
+                var count = await response.ReadAsync<int>();
+
+                // A new page size starts a second load while the first may still be under way.
+                // Only the load started last shows its rows, whichever answer comes back first.
+                if (currentArgs != args) return;
+                transactions = loaded;
+                transCount = count;
 
                 grid0.IsLoading = false;
 
