@@ -56,7 +56,7 @@ namespace GarlaTix.Tests
                 (await admin.PostAsJsonAsync("_api/Admin/UpdateMerchant/", template)).EnsureSuccessStatusCode();
             }
             await using var ctx = await site.ClientAsync(Site.Admin);
-            var page = ctx.Render<TestHost>(p => p.AddChildContent<GridMerchants>());
+            var page = Render<GridMerchants>(ctx);
             page.WaitForAssertion(() => Assert.Equal(20, Rows(page).Count), Wait);
             var grid = page.FindComponent<Radzen.Blazor.RadzenDataGrid<Merchant>>();
             Assert.Equal(25, grid.Instance.Count);
@@ -76,7 +76,7 @@ namespace GarlaTix.Tests
         {
             using var site = new Site();
             await using var ctx = await site.ClientAsync(Site.Admin);
-            var page = ctx.Render<TestHost>(p => p.AddChildContent<EditMerchant>());
+            var page = Render<EditMerchant>(ctx);
             async Task Pick<TValue>(string name, Func<object, bool> item)
             {
                 var box = page.FindComponents<Radzen.DropDownBase<TValue>>().First(d => d.Instance.Name == name);
@@ -118,7 +118,7 @@ namespace GarlaTix.Tests
         {
             using var site = new Site();
             await using var ctx = await site.ClientAsync(Site.Admin);
-            var page = ctx.Render<TestHost>(p => p.AddChildContent<GridMerchants>());
+            var page = Render<GridMerchants>(ctx);
             page.WaitForAssertion(() => Assert.Equal(4, Rows(page).Count), Wait);
 
             ClickRow(page, "mapledental", "close");
@@ -135,7 +135,7 @@ namespace GarlaTix.Tests
         {
             using var site = new Site();
             await using var ctx = await site.ClientAsync(Site.Admin);
-            var page = ctx.Render<TestHost>(p => p.AddChildContent<AdminRates>());
+            var page = Render<AdminRates>(ctx);
             page.WaitForAssertion(() => Assert.Equal(3, Rows(page).Count), Wait);
 
             Click(page, "New Rate");
@@ -166,7 +166,7 @@ namespace GarlaTix.Tests
         {
             using var site = new Site();
             await using var ctx = await site.ClientAsync(Site.Admin);
-            var form = ctx.Render<TestHost>(p => p.AddChildContent<AddFee>(c => c.Add(x => x.MerchantUID, Maple)));
+            var form = Render<AddFee>(ctx, c => c.Add(x => x.MerchantUID, Maple));
             form.WaitForElement("input[name=FeeName]", Wait).Change("Statement");
             var frequency = form.FindComponent<Radzen.Blazor.RadzenDropDown<string>>();
             await frequency.InvokeAsync(() => frequency.Instance.SelectItem("Monthly"));
@@ -174,7 +174,7 @@ namespace GarlaTix.Tests
             Click(form, "Save");
             await Eventually(async () => Assert.Contains(await Get<List<Fee>>(site, "_api/Admin/GetFees/"), f => f.FeeName == "Statement" && f.MerchantUID == Maple));
 
-            var page = ctx.Render<TestHost>(p => p.AddChildContent<AdminFees>());
+            var page = Render<AdminFees>(ctx);
             page.WaitForAssertion(() => Assert.Equal(new[]
             {
                 "Harbor Auto Repair Setup One Time 99",
@@ -189,7 +189,7 @@ namespace GarlaTix.Tests
         {
             using var site = new Site();
             await using var ctx = await site.ClientAsync(Site.Admin);
-            var page = ctx.Render<TestHost>(p => p.AddChildContent<AdminAgents>());
+            var page = Render<AdminAgents>(ctx);
             page.WaitForAssertion(() => Assert.Equal(new[] { "Dana Whitfield edit close", "Northwind Partners edit close" }, Rows(page)), Wait);
 
             Click(page, "Add Row");
@@ -215,7 +215,7 @@ namespace GarlaTix.Tests
         {
             using var site = new Site();
             await using var ctx = await site.ClientAsync(Site.Admin);
-            var page = ctx.Render<TestHost>(p => p.AddChildContent<AdminUsers>());
+            var page = Render<AdminUsers>(ctx);
             page.WaitForAssertion(() => Assert.Equal(4, Rows(page).Count), Wait);
 
             async Task LockClerk(DateTime until)
@@ -239,7 +239,7 @@ namespace GarlaTix.Tests
         {
             using var site = new Site();
             await using var ctx = await site.ClientAsync(Site.Admin);
-            var page = ctx.Render<TestHost>(p => p.AddChildContent<AdminSettings>());
+            var page = Render<AdminSettings>(ctx);
             page.WaitForAssertion(() => Assert.Equal(3, Rows(page).Count), Wait);
 
             Click(page, "Add");
@@ -260,7 +260,7 @@ namespace GarlaTix.Tests
         {
             using var site = new Site();
             await using var ctx = await site.ClientAsync(Site.Admin);
-            var page = ctx.Render<TestHost>(p => p.AddChildContent<IPRateLimits>());
+            var page = Render<IPRateLimits>(ctx);
             page.WaitForElement("input[name=Ip]", Wait).Change("203.0.113.10");
             Click(page, "Add Rate Limit");
             page.WaitForAssertion(() => Assert.Equal(new[] { "203.0.113.10 1 *:/_api/pub/Payments/Pay; 1d; 2; close" }, Rows(page).Select(r => r.Replace("find_in_page ", ""))), Wait);
@@ -280,7 +280,7 @@ namespace GarlaTix.Tests
             using var site = new Site();
             Assert.Null(await site.SignInAsync(Site.Owner, "wrong"));
             await using var ctx = await site.ClientAsync(Site.Admin);
-            var page = ctx.Render<TestHost>(p => p.AddChildContent<DebugPage>());
+            var page = Render<DebugPage>(ctx);
             page.WaitForAssertion(() => Assert.Contains(typeof(QuadeRio.Server.Store).Assembly.GetName().Version.ToString(), page.Markup), Wait);
             page.WaitForAssertion(() => Assert.Contains(Rows(page), r => r.Contains("Sign-in refused for owner@garlatix.test")), Wait);
 
@@ -293,7 +293,7 @@ namespace GarlaTix.Tests
         {
             using var site = new Site();
             await using var ctx = await site.ClientAsync(Site.Admin);
-            var page = ctx.Render<TestHost>(p => p.AddChildContent<AdminTransactions>(c => c.Add(x => x.transactionUID, "7a000000-0000-4000-8000-000000000003")));
+            var page = Render<AdminTransactions>(ctx, c => c.Add(x => x.transactionUID, "7a000000-0000-4000-8000-000000000003"));
             page.WaitForAssertion(() => Assert.Contains("Carla", page.Find(".rz-dialog").TextContent), Wait);
         }
     }

@@ -54,9 +54,6 @@ namespace GarlaTix.Tests
             cardInfo = new CardInfo { cardNumber = "4111111111111111", cardExpirationMonth = "12", cardExpirationYear = (DateTime.Today.Year + 1).ToString(), cardCVV = "123" }
         };
 
-        private static IRenderedComponent<TestHost> Render<T>(BunitContext ctx, Action<ComponentParameterCollectionBuilder<T>> parameters = null) where T : IComponent =>
-            ctx.Render<TestHost>(p => p.AddChildContent(parameters ?? (_ => { })));
-
         [Fact]
         public async Task Terminal_pays_by_card_for_the_chosen_merchant_then_by_ACH_after_Start_a_new_Payment()
         {

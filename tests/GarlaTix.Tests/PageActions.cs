@@ -1,5 +1,6 @@
 using AngleSharp.Dom;
 using Bunit;
+using Microsoft.AspNetCore.Components;
 using Xunit;
 
 namespace GarlaTix.Tests
@@ -8,6 +9,10 @@ namespace GarlaTix.Tests
     public static class PageActions
     {
         public static readonly TimeSpan Wait = TimeSpan.FromSeconds(5);
+
+        /// <summary>Renders the page inside the test host, with the parameters given.</summary>
+        public static IRenderedComponent<TestHost> Render<T>(BunitContext ctx, Action<ComponentParameterCollectionBuilder<T>> parameters = null) where T : IComponent =>
+            ctx.Render<TestHost>(p => p.AddChildContent(parameters ?? (_ => { })));
 
         /// <summary>Clicks the first element of the selector whose text passes the test, once it is there.</summary>
         public static void ClickOn(IRenderedComponent<TestHost> page, string selector, Func<string, bool> text)

@@ -36,7 +36,7 @@ namespace GarlaTix.Tests
         public async Task Home_page_finds_a_merchant_by_name_and_takes_a_card_payment()
         {
             await using var ctx = await site.ClientAsync();
-            var page = ctx.Render<TestHost>(p => p.AddChildContent<GarlaTix.Client.Pages.Index>());
+            var page = Render<GarlaTix.Client.Pages.Index>(ctx);
 
             page.WaitForElement("#nameSearch", Wait).Change("Sunrise Bakery");
             FillForm(page, "100");
@@ -50,7 +50,7 @@ namespace GarlaTix.Tests
         public async Task Home_page_finds_by_phone_and_says_when_a_name_is_unknown()
         {
             await using var ctx = await site.ClientAsync();
-            var page = ctx.Render<TestHost>(p => p.AddChildContent<GarlaTix.Client.Pages.Index>());
+            var page = Render<GarlaTix.Client.Pages.Index>(ctx);
 
             page.WaitForElement("#nameSearch", Wait).Change("No Such Shop");
             WaitFor(page, "Merchant not found, please try again");
@@ -65,13 +65,13 @@ namespace GarlaTix.Tests
         public async Task Pay_link_takes_an_ACH_payment_and_declines_a_card_that_fails_the_Luhn_check()
         {
             await using var ctx = await site.ClientAsync();
-            var page = ctx.Render<TestHost>(p => p.AddChildContent<Pay>(c => c.Add(x => x.shortname, "sunrisebakery")));
+            var page = Render<Pay>(ctx, c => c.Add(x => x.shortname, "sunrisebakery"));
             FillForm(page, "50");
             page.Find("input[name=cardNumber]").Change("4005510000000014");
             Click(page, "Pay Now");
             WaitFor(page, "Sorry, your payment was declined");
 
-            page = ctx.Render<TestHost>(p => p.AddChildContent<Pay>(c => c.Add(x => x.shortname, "sunrisebakery")));
+            page = Render<Pay>(ctx, c => c.Add(x => x.shortname, "sunrisebakery"));
             FillForm(page, "50");
             FillAch(page);
             // ACH's fee: one dollar plus half a percent.
@@ -84,7 +84,7 @@ namespace GarlaTix.Tests
         public async Task Terms_page_shows_the_terms()
         {
             await using var ctx = await site.ClientAsync();
-            var page = ctx.Render<TestHost>(p => p.AddChildContent<Terms>());
+            var page = Render<Terms>(ctx);
             Assert.Contains("Terms and Conditions", page.Markup);
         }
 
@@ -96,7 +96,7 @@ namespace GarlaTix.Tests
         public async Task Menu_follows_the_signed_in_users_role(string user, bool merchantItems, bool adminItems)
         {
             await using var ctx = await site.ClientAsync(user);
-            var menu = ctx.Render<TestHost>(p => p.AddChildContent<NavMenu>());
+            var menu = Render<NavMenu>(ctx);
             Assert.Equal(merchantItems, menu.Markup.Contains("Virtual Terminal"));
             Assert.Equal(adminItems, menu.Markup.Contains(">Admin<"));
         }
