@@ -194,7 +194,7 @@ namespace QuadeRio.Server
             return m;
         }
 
-        private static bool Valid(object o) => o != null && Validator.TryValidateObject(o, new ValidationContext(o), null, true);
+        public static bool Valid(object o) => o != null && Validator.TryValidateObject(o, new ValidationContext(o), null, true);
 
         /// <summary>Why the merchant cannot be saved, or null when it can.</summary>
         private static string MerchantRefusal(Store store, Merchant m)

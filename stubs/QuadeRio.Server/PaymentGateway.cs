@@ -39,7 +39,7 @@ namespace QuadeRio.Server
             if (method == "Credit")
             {
                 var c = p.cardInfo;
-                string number = new string((c.cardNumber ?? "").Where(char.IsDigit).ToArray());
+                string number = Store.Digits(c.cardNumber);
                 bool cvvOk = System.Text.RegularExpressions.Regex.IsMatch(c.cardCVV ?? "", @"^\d{3,4}$");
                 a.CCVResponseCode = cvvOk ? "M" : "N";
                 a.AVSResponseCode = p.billingInfo?.AVSType == "Zip Only" ? "Z" : p.billingInfo?.AVSType == "None" ? "" : "Y";

@@ -24,9 +24,9 @@ namespace QuadeRio.Server
             // The phone number's digits, country code included, among active merchants that allow it.
             pub.MapGet("/Merchant/SearchByPhone", (Store store, string strPhone = null) =>
             {
-                string digits = Digits(strPhone);
+                string digits = Store.Digits(strPhone);
                 var m = store.GetMerchants().FirstOrDefault(x => x.MerchantStatus == "Active" && x.MerchantFPInfo?.allowLookupPhone == true
-                    && digits.Length > 0 && Digits(x.PhoneNumber) == digits);
+                    && digits.Length > 0 && Store.Digits(x.PhoneNumber) == digits);
                 return m == null ? Results.NoContent() : Results.Ok(Store.ToPubInfo(m, false));
             });
 
@@ -36,7 +36,5 @@ namespace QuadeRio.Server
                 return result.response_message == "Success" ? Results.Ok(result) : Results.BadRequest(result);
             });
         }
-
-        private static string Digits(string s) => new string((s ?? "").Where(char.IsDigit).ToArray());
     }
 }

@@ -145,7 +145,7 @@ namespace QuadeRio.Server
         {
             return !ShortNameFree(store, shortName, merchantUID) ? "The short name must be letters and digits only and not used by another merchant"
                 : fpInfo == null || fpInfo.minChargeAmount < 0 ? "Enter the fraud prevention settings"
-                : contacts == null || contacts.Count(x => x.primaryContact) != 1 || !contacts.All(x => Validator.TryValidateObject(x, new ValidationContext(x), null, true))
+                : contacts == null || contacts.Count(x => x.primaryContact) != 1 || !contacts.All(AdminApi.Valid)
                     ? "Every e-mail contact needs a valid address, and exactly one must be the primary contact"
                 : null;
         }

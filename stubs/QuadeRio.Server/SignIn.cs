@@ -125,7 +125,7 @@ namespace QuadeRio.Server
                     return Results.Redirect(Back("error=invalid_request"));
                 }
                 var auth = await ctx.AuthenticateAsync(CookieAuthenticationDefaults.AuthenticationScheme);
-                var user = auth.Succeeded ? FindUser(store, auth.Principal.FindFirst("sub")?.Value) : null;
+                var user = auth.Succeeded ? FindUser(store, Store.UserId(auth.Principal)) : null;
                 if (user == null || LockedOut(user))
                 {
                     if (q["prompt"] == "none")
@@ -173,7 +173,7 @@ namespace QuadeRio.Server
 
             app.MapMethods("/connect/userinfo", new[] { "GET", "POST" }, (ClaimsPrincipal user) => Results.Json(new Dictionary<string, string>
             {
-                ["sub"] = user.FindFirst("sub")?.Value,
+                ["sub"] = Store.UserId(user),
                 ["name"] = user.FindFirst("name")?.Value,
                 ["role"] = user.FindFirst("role")?.Value
             })).RequireAuthorization(new Microsoft.AspNetCore.Authorization.AuthorizeAttribute { AuthenticationSchemes = JwtBearerDefaults.AuthenticationScheme });

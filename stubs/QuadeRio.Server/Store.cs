@@ -135,6 +135,9 @@ namespace QuadeRio.Server
             return new string(Enumerable.Range(0, length).Select(_ => chars[Random.Shared.Next(chars.Length)]).ToArray());
         }
 
+        /// <summary>The digits of a text, for phone and card numbers typed with separators.</summary>
+        public static string Digits(string s) => new string((s ?? "").Where(char.IsDigit).ToArray());
+
         public static bool IsAdmin(ClaimsPrincipal user) => user.IsInRole("Admin");
 
         public static string UserId(ClaimsPrincipal user) => user.FindFirst("sub")?.Value;
