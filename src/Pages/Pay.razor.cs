@@ -62,9 +62,9 @@ namespace GarlaTix.Client.Pages
 				builder.CloseComponent();
 			}
 
-			// The spinner shows whenever payInfo is null, so an empty shortname leaves the page on
-			// "Loading..." with no form.
-			if (!loading && payInfo != null)
+			// The spinner shows until a merchant is known, so an empty shortname or a failed lookup
+			// leaves the page on "Loading..." with no form.
+			if (!loading && payInfo?.MerchantKnown == true)
 			{
 				builder.OpenComponent<PaymentForm>(8);
 				builder.AddAttribute(9, "payInfo", payInfo);
@@ -109,10 +109,9 @@ namespace GarlaTix.Client.Pages
 		private async Task SetupForm()
 		{
 			payInfo = new PaymentFormInfo();
-			// getMerchant returns null after a failed lookup, yet MerchantKnown is still set to
-			// true on the next line.
+			// getMerchant returns null after a failed lookup, and then the merchant is not known.
 			payInfo.merchantInfo = await getMerchant(shortname);
-			payInfo.MerchantKnown = true;
+			payInfo.MerchantKnown = payInfo.merchantInfo != null;
 			payInfo.orderInfo = new OrderInfo();
 			payInfo.billingInfo = new BillingInfo();
 			payInfo.cardInfo = new CardInfo();

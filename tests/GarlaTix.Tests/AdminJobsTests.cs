@@ -2,6 +2,8 @@ using System.Net.Http.Json;
 using AngleSharp.Dom;
 using Bunit;
 using GarlaTix.Client.Pages.Admin;
+using Microsoft.AspNetCore.Components;
+using Microsoft.Extensions.DependencyInjection;
 using QuadeRio.Shared;
 using Xunit;
 
@@ -114,6 +116,19 @@ namespace GarlaTix.Tests
         }
 
         [Fact]
+        public async Task Merchant_form_opens_a_merchant_stored_with_no_phone_number_or_only_its_country_code()
+        {
+            using var site = new Site();
+            await using var ctx = await site.ClientAsync(Site.Admin);
+            foreach (string phone in new[] { null, "+1 " })
+            {
+                site.Services.GetRequiredService<QuadeRio.Server.Store>().Write(d => d.Merchants.Single(m => m.MerchantUID == Maple).PhoneNumber = phone);
+                var page = Render<EditMerchant>(ctx, c => c.Add(x => x.merchantUID, Maple));
+                page.WaitForAssertion(() => Assert.Equal("Maple Dental Care", page.Find("input[name=CompanyName]").GetAttribute("value")), Wait);
+            }
+        }
+
+        [Fact]
         public async Task Merchants_page_deletes_a_merchant_after_the_confirm()
         {
             using var site = new Site();
@@ -166,7 +181,9 @@ namespace GarlaTix.Tests
         {
             using var site = new Site();
             await using var ctx = await site.ClientAsync(Site.Admin);
-            var form = Render<AddFee>(ctx, c => c.Add(x => x.MerchantUID, Maple));
+            // Opened by its address, through the program's router.
+            ctx.Services.GetRequiredService<NavigationManager>().NavigateTo("/admin/fees/new/" + Maple);
+            var form = Render<GarlaTix.Client.App>(ctx);
             form.WaitForElement("input[name=FeeName]", Wait).Change("Statement");
             var frequency = form.FindComponent<Radzen.Blazor.RadzenDropDown<string>>();
             await frequency.InvokeAsync(() => frequency.Instance.SelectItem("Monthly"));

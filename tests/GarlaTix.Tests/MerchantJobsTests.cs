@@ -216,13 +216,20 @@ namespace GarlaTix.Tests
         [Fact]
         public async Task Dashboard_shows_cards_charts_and_a_grid_limited_to_the_chosen_merchants_and_timeframe()
         {
-            await using var ctx = await site.ClientAsync(Site.Owner);
+            using var fresh = new Site();
+            // Last 3 Months is this month and the two before it. The seeded sales older than the
+            // shortest two months are dated here: the one of 80 days ago in the month before the
+            // three, the others on the first day of the three.
+            var month = new DateTime(DateTime.Today.Year, DateTime.Today.Month, 1);
+            fresh.Services.GetRequiredService<QuadeRio.Server.Store>().Write(d => d.Transactions.Where(t => t.DaysAgo > 58).ToList()
+                .ForEach(t => t.dtTransactionTimeStamp = t.DaysAgo == 80 ? month.AddMonths(-3).AddDays(14) : month.AddMonths(-2).AddHours(t.Hour)));
+            await using var ctx = await fresh.ClientAsync(Site.Owner);
             // The size the browser would measure for each chart.
             ctx.JSInterop.Setup<Radzen.Blazor.Rendering.Rect>("Radzen.createChart", _ => true).SetResult(new Radzen.Blazor.Rendering.Rect { Width = 400, Height = 300 });
             var page = Render<Dashboard>(ctx);
-            WaitFor(page, "Displayed: 10 of 10");
-            // Every seeded transaction of the owner's merchants is in the last 3 months.
-            WaitFor(page, "Total Transactions 13");
+            WaitFor(page, "Displayed: 9 of 9");
+            // The owner's 13 seeded transactions but the sale of the month before.
+            WaitFor(page, "Total Transactions 12");
             WaitFor(page, "Total Refunded -$20.00");
             Assert.Contains("By Payment Method", Text(page));
 

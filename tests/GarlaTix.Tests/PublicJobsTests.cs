@@ -81,6 +81,17 @@ namespace GarlaTix.Tests
         }
 
         [Fact]
+        public async Task Pay_link_of_an_unknown_merchant_reports_the_failed_lookup_and_shows_no_payment_form()
+        {
+            await using var ctx = await site.ClientAsync();
+            var page = Render<Pay>(ctx, c => c.Add(x => x.shortname, "nosuchshop"));
+            WaitFor(page, "Something went wrong");
+            // The rest of the page's start runs on after the lookup's report.
+            await Task.Delay(500);
+            Assert.Empty(page.FindComponents<GarlaTix.Client.Shared.Pay.PaymentForm>());
+        }
+
+        [Fact]
         public async Task Terms_page_shows_the_terms()
         {
             await using var ctx = await site.ClientAsync();

@@ -633,13 +633,13 @@ namespace GarlaTix.Client.Pages.Admin
                 merchant = await httpClient.GetFromJsonAsync<Merchant>(
                     requestUri: "_api/Admin/GetMerchant?merchantUID=" + merchantUID.ToString());
 
-                // An existing PhoneNumber must contain "(", because the part after the first "("
-                // is taken as the number. OnPhoneChange builds this form, so "+1 (555) 123-4567"
-                // splits into "+1" and "(555) 123-4567".
-                strPhoneCountryCode = merchant.PhoneNumber.Split("(")[0].Trim();
+                // The part after the first "(" is taken as the number. OnPhoneChange builds this
+                // form, so "+1 (555) 123-4567" splits into "+1" and "(555) 123-4567"; a stored
+                // number that is null or has no "(" leaves the number box empty.
+                strPhoneCountryCode = merchant.PhoneNumber?.Split("(")[0].Trim();
                 // The "(" removed by Split is added back so the masked input gets the full "(555)
                 // 123-4567".
-                strPhoneNumber = "(" + merchant.PhoneNumber.Split("(")[1];
+                strPhoneNumber = merchant.PhoneNumber?.Contains("(") == true ? "(" + merchant.PhoneNumber.Split("(")[1] : null;
 
             }
             else
@@ -857,6 +857,13 @@ namespace GarlaTix.Client.Pages.Admin
                     HttpResponseMessage res = await adminHttp.PostAsJsonAsync<Merchant>(
                         requestUri: "_api/Admin/UpdateMerchant/",
                         value: merchant);
+                    // A refused save ends here, in the catch, before any deletion is posted. The
+                    // removed assignments go back on the merchant, so a retry removes them again.
+                    if (!res.IsSuccessStatusCode)
+                    {
+                        merchant.AssignedUsers = merchant.AssignedUsers.Union(removedUsers).ToList();
+                    }
+                    res.EnsureSuccessStatusCode();
 
                     // Deletions are posted only when some assignments were removed. That response
                     // is not checked.

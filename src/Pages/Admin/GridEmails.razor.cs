@@ -46,11 +46,11 @@ public partial class GridEmails : ComponentBase
     /// <summary>
     /// Remove takes only the first matching address when duplicates exist.
     /// </summary>
-    protected void GridDeleteButtonClick(string item)
+    protected async Task GridDeleteButtonClick(string item)
     {
         emails.Remove(item);
         StateHasChanged();
-        grid0.Reload().Wait();
+        await grid0.Reload();
     }
 
     protected async Task Add()

@@ -67,9 +67,9 @@ namespace GarlaTix.Client.Pages.Admin
                 {
                     var adminHttp = ClientFactory.CreateClient("QuadeRio.ServerAPI");
 
-                    // The delete response status is not checked; only a thrown exception shows the
-                    // error notice.
+                    // A failure status is thrown, so it shows the error notice too.
                     var response = await adminHttp.PostAsJsonAsync<Merchant>("_api/Admin/DeleteMerchant/", data);
+                    response.EnsureSuccessStatusCode();
 
                     await InvokeAsync(() => { StateHasChanged(); });
 

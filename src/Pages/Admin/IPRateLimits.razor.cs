@@ -65,8 +65,13 @@ namespace GarlaTix.Client.Pages.Admin
         {            
             var httpClient = ClientFactory.CreateClient("QuadeRio.ServerAPI");
             var result = await httpClient.PostAsJsonAsync($"_api/Admin/IpRateRules/Add", newIpPolicy);
-            // The form is reset and the list reloaded whether or not the post succeeded; the
-            // result is not inspected.
+            // The form is reset and the list reloaded only after the post succeeded; a refused
+            // policy stays in the form.
+            if (!result.IsSuccessStatusCode)
+            {
+                NotificationService.Notify(new NotificationMessage { Severity = NotificationSeverity.Error, Summary = $"Error", Detail = $"Unable to add Rate Limit" });
+                return;
+            }
             await ResetNewPolicy();
             await LoadData();
             await PoliciesGrid.Reload();
@@ -89,6 +94,11 @@ namespace GarlaTix.Client.Pages.Admin
                 {
                     var httpClient = ClientFactory.CreateClient("QuadeRio.ServerAPI");
                     var result = await httpClient.PostAsJsonAsync($"_api/Admin/IpRateRules/Delete", policy);
+                    if (!result.IsSuccessStatusCode)
+                    {
+                        NotificationService.Notify(new NotificationMessage { Severity = NotificationSeverity.Error, Summary = $"Error", Detail = $"Unable to delete Rate Limit" });
+                        return;
+                    }
                     // Removes the row locally instead of reloading, so the grid reflects the
                     // delete without another GET.
                     IpRatePolicies.Remove(policy);

@@ -45,9 +45,10 @@ namespace GarlaTix.Client.Pages.SharedAuth
             {
                 var client =  ClientFactory.CreateClient("QuadeRio.ServerAPI");
 
-                // The response body is read whatever the status code is. An error response
-                // therefore ends up as the image data.
+                // An error status is reported through the catch, so its body never becomes the
+                // image data.
                 var response = await client.GetAsync("/_api/shared/GetQRCode?payload="+Uri.EscapeDataString(url));
+                response.EnsureSuccessStatusCode();
                 var qrStr = await response.Content.ReadAsStringAsync();
 
                 return qrStr; 

@@ -996,8 +996,8 @@ namespace GarlaTix.Client.Pages.SharedAuth
                 NotificationService.Notify(new NotificationMessage { Severity = NotificationSeverity.Info, Summary = "Sending...", Detail = "Sending Customer Receipt..." });
                 HttpClient sharedHttp = ClientFactory.CreateClient("QuadeRio.ServerAPI");
                 // The transaction UID is URL-escaped as a query value. The success message is
-                // shown once the request completes.
-                await sharedHttp.GetAsync("_api/shared/Transactions/SendCustReceiptEmail?TransactionUID=" + Uri.EscapeDataString(trans.TransactionUID.ToString()));
+                // shown once the request has succeeded.
+                (await sharedHttp.GetAsync("_api/shared/Transactions/SendCustReceiptEmail?TransactionUID=" + Uri.EscapeDataString(trans.TransactionUID.ToString()))).EnsureSuccessStatusCode();
                 NotificationService.Notify(new NotificationMessage { Severity = NotificationSeverity.Success, Summary = "Success", Detail = "Customer Receipt Sent!" });
             }
             catch (Exception ex)
@@ -1012,7 +1012,7 @@ namespace GarlaTix.Client.Pages.SharedAuth
             {
                 NotificationService.Notify(new NotificationMessage { Severity = NotificationSeverity.Info, Summary = "Sending...", Detail = "Sending Merchant Receipt..." });
                 HttpClient sharedHttp = ClientFactory.CreateClient("QuadeRio.ServerAPI");
-                await sharedHttp.GetAsync("_api/shared/Transactions/SendMerchantReceiptEmail?TransactionUID=" + Uri.EscapeDataString(trans.TransactionUID.ToString()));
+                (await sharedHttp.GetAsync("_api/shared/Transactions/SendMerchantReceiptEmail?TransactionUID=" + Uri.EscapeDataString(trans.TransactionUID.ToString()))).EnsureSuccessStatusCode();
                 NotificationService.Notify(new NotificationMessage { Severity = NotificationSeverity.Success, Summary = "Success", Detail = "Merchant Receipt Sent!" });
             }
             catch (Exception ex)

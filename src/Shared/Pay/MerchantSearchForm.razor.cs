@@ -187,6 +187,12 @@ namespace GarlaTix.Client.Shared.Pay
         
         private async Task SearchByName(string strSearch)
         {
+            // An empty name sends no request, as for the phone search.
+            if (String.IsNullOrEmpty(strSearch))
+            {
+                return;
+            }
+
             isSearching = true;
 
             try
@@ -210,9 +216,10 @@ namespace GarlaTix.Client.Shared.Pay
                     case System.Net.HttpStatusCode.TooManyRequests:
                         await error.HandleTooManyRequests();
                         break;
-                    // No message is set here, so the label keeps whatever text an earlier search
-                    // left in it.
+                    // The message of an earlier search is cleared and the failure reported.
                     default: //   serve error or maintenance
+                        searchErrorMsg = "";
+                        result.EnsureSuccessStatusCode();
                         break;
                 }
 
@@ -255,6 +262,8 @@ namespace GarlaTix.Client.Shared.Pay
                             await error.HandleTooManyRequests();
                             break;
                         default: //   serve error or maintenance
+                            searchErrorMsg = "";
+                            result.EnsureSuccessStatusCode();
                             break;
                     }
                 }

@@ -415,6 +415,8 @@ namespace GarlaTix.Client.Shared.Pay
                 }
                 catch (Exception ex)
                 {
+                    // The form comes back so the payer can try again.
+                    processing = false;
                     await error.HandleUnknownError(ex, true);
                 }
             }

@@ -252,7 +252,7 @@ namespace GarlaTix.Client.Pages.SharedAuth.Reporting
                 timeframeSelect past3Months = new timeframeSelect
                 {
                     name = "Last 3 Months",
-                    startDate = start.AddMonths(-3),
+                    startDate = start.AddMonths(-2),
                     endDate = start.AddMonths(1)
                 };
 

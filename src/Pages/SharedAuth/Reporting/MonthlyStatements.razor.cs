@@ -192,9 +192,9 @@ namespace GarlaTix.Client.Pages.SharedAuth.Reporting
                         columns.AddAttribute(74, "Template", (RenderFragment<MerchantStatement>)(data => cell =>
                         {
                             cell.AddContent(75, "Refunded: " + SharedFunctions.formatCur(data.TotalRefund));
-                            // The raw line break separates the refunded and voided figures within
-                            // one cell.
-                            cell.AddMarkupContent(76, "\r\n");
+                            // The line break separates the refunded and voided figures within one
+                            // cell.
+                            cell.AddMarkupContent(76, "<br />");
                             cell.AddContent(77, "Voided: " + SharedFunctions.formatCur(data.TotalVoid));
                         }));
                         columns.CloseComponent();
@@ -276,8 +276,8 @@ namespace GarlaTix.Client.Pages.SharedAuth.Reporting
                 // every month entry starts on a month boundary.
                 DateTime currDate = new DateTime(latestTrans.Year, latestTrans.Month, 1);
 
-                // The default selection is the latest month. It is built as its own instance with
-                // the same values as the first list entry, not taken from the list.
+                // The default selection is the latest month. Once the list is built, its own entry
+                // for that month is taken, so the dropdown shows it as selected.
                 selectedTimeframe = new timeframeSelect()
                 {
                     name = currDate.ToString("MMM yyyy"),
@@ -285,13 +285,13 @@ namespace GarlaTix.Client.Pages.SharedAuth.Reporting
                     endDate = currDate.AddMonths(1)
                 };
 
-                // The custom range starts on the latest month's first day and ends at midnight on
-                // that month's last day.
+                // The custom range starts on the latest month's first day and ends at the midnight
+                // after its last day, as the end is exclusive.
                 customTimeframe = new timeframeSelect()
                 {
                     name = "Custom Dates",
                     startDate = currDate,
-                    endDate = currDate.AddMonths(1).AddDays(-1)
+                    endDate = currDate.AddMonths(1)
                 };
 
 
@@ -310,6 +310,7 @@ namespace GarlaTix.Client.Pages.SharedAuth.Reporting
 
                     currDate = currDate.AddMonths(-1);
                 }
+                selectedTimeframe = timeframes.First(x => x.startDate == selectedTimeframe.startDate);
 
                 // Custom Dates is always the last option, and it is the same instance the date
                 // pickers edit.
