@@ -1,5 +1,3 @@
-#pragma warning disable 1591
-
 namespace GarlaTix.Client.Shared
 {
     using System;
@@ -149,4 +147,3 @@ namespace GarlaTix.Client.Shared
         }
     }
 }
-#pragma warning restore 1591

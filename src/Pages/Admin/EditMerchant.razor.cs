@@ -1,5 +1,3 @@
-#pragma warning disable 1591
-
 namespace GarlaTix.Client.Pages.Admin
 {
     using Microsoft.AspNetCore.Components;
@@ -1042,4 +1040,3 @@ namespace GarlaTix.Client.Pages.Admin
 
     }
 }
-#pragma warning restore 1591

@@ -46,12 +46,12 @@ namespace GarlaTix.Client.Pages.Merchant
 		[Inject] IHttpClientFactory ClientFactory { get; set; }
 		[Inject] AuthenticationStateProvider AuthenticationStateProvider { get; set; }
 
-		protected override void BuildRenderTree(RenderTreeBuilder __builder)
+		protected override void BuildRenderTree(RenderTreeBuilder builder)
 		{
-			__builder.AddMarkupContent(0, "<h3>Transactions</h3>");
-			__builder.OpenComponent<TransactionsGrid>(1);
-			__builder.AddAttribute(2, "options", gridOptions);
-			__builder.CloseComponent();
+			builder.AddMarkupContent(0, "<h3>Transactions</h3>");
+			builder.OpenComponent<TransactionsGrid>(1);
+			builder.AddAttribute(2, "options", gridOptions);
+			builder.CloseComponent();
 		}
 
 		protected override async Task OnInitializedAsync()

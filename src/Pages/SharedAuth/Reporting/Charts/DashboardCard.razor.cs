@@ -27,15 +27,15 @@ namespace GarlaTix.Client.Pages.SharedAuth.Reporting.Charts
         /// Lower-case name is the attribute name callers must use; renaming it breaks every usage.
         /// </summary>
         [Parameter] public string value { get; set; }
-        protected override void BuildRenderTree(RenderTreeBuilder __builder)
+        protected override void BuildRenderTree(RenderTreeBuilder builder)
         {
             if (Title != null && value != null)
             {
-                __builder.OpenComponent<RadzenCard>(0);
-                __builder.AddAttribute(1, "Style", "padding:0;margin:5px");
+                builder.OpenComponent<RadzenCard>(0);
+                builder.AddAttribute(1, "Style", "padding:0;margin:5px");
                 // Sequence numbers must stay fixed per position; Blazor diffs by them, so reusing
                 // or reordering numbers confuses updates.
-                __builder.AddAttribute(2, "ChildContent", (RenderFragment)(cardBuilder =>
+                builder.AddAttribute(2, "ChildContent", (RenderFragment)(cardBuilder =>
                 {
                     cardBuilder.OpenElement(3, "div");
                     cardBuilder.AddAttribute(4, "class", "card ZentelixReportingCard");
@@ -55,7 +55,7 @@ namespace GarlaTix.Client.Pages.SharedAuth.Reporting.Charts
                     cardBuilder.CloseElement();
                     cardBuilder.CloseElement();
                 }));
-                __builder.CloseComponent();
+                builder.CloseComponent();
             }
         }
     }

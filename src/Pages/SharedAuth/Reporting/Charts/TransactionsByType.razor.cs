@@ -29,14 +29,14 @@ namespace GarlaTix.Client.Pages.SharedAuth.Reporting.Charts
         }
         private List<ChartData> chartData;
 
-        protected override void BuildRenderTree(RenderTreeBuilder __builder)
+        protected override void BuildRenderTree(RenderTreeBuilder builder)
         {
             // Null until BuildChart completes, so a failed build renders nothing.
             if (chartData != null)
             {
-                __builder.OpenComponent<RadzenCard>(0);
-                __builder.AddAttribute(1, "Style", "padding:0;margin:5px");
-                __builder.AddAttribute(2, "ChildContent", (RenderFragment)(cardBuilder =>
+                builder.OpenComponent<RadzenCard>(0);
+                builder.AddAttribute(1, "Style", "padding:0;margin:5px");
+                builder.AddAttribute(2, "ChildContent", (RenderFragment)(cardBuilder =>
                 {
                     cardBuilder.OpenElement(3, "div");
                     cardBuilder.AddAttribute(4, "class", "card ZentelixReportingCard");
@@ -74,7 +74,7 @@ namespace GarlaTix.Client.Pages.SharedAuth.Reporting.Charts
                     cardBuilder.CloseElement();
                     cardBuilder.CloseElement();
                 }));
-                __builder.CloseComponent();
+                builder.CloseComponent();
             }
         }
 

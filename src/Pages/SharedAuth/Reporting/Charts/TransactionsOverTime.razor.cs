@@ -27,15 +27,15 @@ namespace GarlaTix.Client.Pages.SharedAuth.Reporting.Charts
         }
         private List<ChartData> chartData;
 
-        protected override void BuildRenderTree(RenderTreeBuilder __builder)
+        protected override void BuildRenderTree(RenderTreeBuilder builder)
         {
             // Also stays null when the list is empty, so the card is hidden rather than drawn with
             // no points.
             if (chartData != null)
             {
-                __builder.OpenComponent<RadzenCard>(0);
-                __builder.AddAttribute(1, "Style", "padding:0;margin:5px");
-                __builder.AddAttribute(2, "ChildContent", (RenderFragment)(cardBuilder =>
+                builder.OpenComponent<RadzenCard>(0);
+                builder.AddAttribute(1, "Style", "padding:0;margin:5px");
+                builder.AddAttribute(2, "ChildContent", (RenderFragment)(cardBuilder =>
                 {
                     cardBuilder.OpenElement(3, "div");
                     cardBuilder.AddAttribute(4, "class", "card ZentelixReportingCard");
@@ -76,7 +76,7 @@ namespace GarlaTix.Client.Pages.SharedAuth.Reporting.Charts
                     cardBuilder.CloseElement();
                     cardBuilder.CloseElement();
                 }));
-                __builder.CloseComponent();
+                builder.CloseComponent();
             }
         }
 
