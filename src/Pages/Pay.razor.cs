@@ -58,7 +58,7 @@ namespace GarlaTix.Client.Pages
 				// until it is clicked.
 				builder.OpenComponent<RadzenButton>(5);
 				builder.AddAttribute(6, "Text", "Start a new Payment");
-				builder.AddAttribute(7, "Click", EventCallback.Factory.Create<MouseEventArgs>(this, new Func<Task>(ResetForm)));
+				builder.AddAttribute(7, "Click", EventCallback.Factory.Create<MouseEventArgs>(this, ResetForm));
 				builder.CloseComponent();
 			}
 
@@ -68,7 +68,7 @@ namespace GarlaTix.Client.Pages
 			{
 				builder.OpenComponent<PaymentForm>(8);
 				builder.AddAttribute(9, "payInfo", payInfo);
-				builder.AddAttribute(10, "OnPaymentSuccess", EventCallback.Factory.Create(this, new Func<Task>(OnPaymentSuccess)));
+				builder.AddAttribute(10, "OnPaymentSuccess", EventCallback.Factory.Create(this, OnPaymentSuccess));
 				builder.CloseComponent();
 			}
 			else

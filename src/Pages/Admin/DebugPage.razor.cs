@@ -58,7 +58,7 @@ namespace GarlaTix.Client.Pages.Admin
 					// hours apart.
 					authorized.AddAttribute(9, "DateFormat", "MM/dd/yyyy h:mm tt");
 					authorized.AddAttribute(10, "Style", "overflow:hidden;");
-					authorized.AddAttribute(11, "Value", (object)startFilter);
+					authorized.AddAttribute(11, "Value", startFilter);
 					authorized.AddAttribute(12, "ValueChanged", EventCallback.Factory.Create<DateTime>(this, value => { startFilter = value; }));
 					// ValueExpression is required with two-way binding of this kind. It ties the
 					// picker to the startFilter field.
@@ -72,7 +72,7 @@ namespace GarlaTix.Client.Pages.Admin
 					authorized.AddAttribute(18, "HourFormat", "12");
 					authorized.AddAttribute(19, "DateFormat", "MM/dd/yyyy h:mm tt");
 					authorized.AddAttribute(20, "Style", "overflow:hidden;");
-					authorized.AddAttribute(21, "Value", (object)endFilter);
+					authorized.AddAttribute(21, "Value", endFilter);
 					authorized.AddAttribute(22, "ValueChanged", EventCallback.Factory.Create<DateTime>(this, value => { endFilter = value; }));
 					authorized.AddAttribute(23, "ValueExpression", (Expression<Func<DateTime>>)(() => endFilter));
 					authorized.CloseComponent();
@@ -85,7 +85,7 @@ namespace GarlaTix.Client.Pages.Admin
 					authorized.AddAttribute(29, "PageSize", 15);
 					authorized.AddAttribute(30, "AllowPaging", true);
 					authorized.AddAttribute(31, "AllowSorting", true);
-					authorized.AddAttribute(32, "Data", (IEnumerable<logMessage>)logRecords);
+					authorized.AddAttribute(32, "Data", logRecords);
 					authorized.AddAttribute(33, "LogicalFilterOperator", LogicalFilterOperator.And);
 					authorized.AddAttribute(34, "FilterCaseSensitivity", FilterCaseSensitivity.CaseInsensitive);
 					authorized.AddAttribute(35, "RowSelect", EventCallback.Factory.Create<logMessage>(this, RowSelect));

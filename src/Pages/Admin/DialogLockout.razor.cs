@@ -41,7 +41,7 @@ namespace GarlaTix.Client.Pages.Admin
                 // latest pick before Lockout runs.
                 content.AddAttribute(9, "Value", lockoutEnd);
                 content.AddAttribute(10, "ValueChanged",
-                    EventCallback.Factory.Create<DateTime?>(this, new Action<DateTime?>(value => lockoutEnd = value)));
+                    EventCallback.Factory.Create<DateTime?>(this, value => lockoutEnd = value));
                 // ValueExpression lets the picker identify the bound field for validation; it must
                 // point at the same property that ValueChanged writes.
                 content.AddAttribute(11, "ValueExpression", (Expression<Func<DateTime?>>)(() => lockoutEnd));
@@ -50,12 +50,12 @@ namespace GarlaTix.Client.Pages.Admin
                 content.AddMarkupContent(13, "<p>Note: To unlock this user select a time in the past</p>\r\n        ");
                 content.OpenComponent<RadzenButton>(14);
                 content.AddAttribute(15, "Text", "Lockout");
-                content.AddAttribute(16, "Click", EventCallback.Factory.Create<MouseEventArgs>(this, new Action(Lockout)));
+                content.AddAttribute(16, "Click", EventCallback.Factory.Create<MouseEventArgs>(this, Lockout));
                 content.CloseComponent();
                 content.AddMarkupContent(17, "\r\n        ");
                 content.OpenComponent<RadzenButton>(18);
                 content.AddAttribute(19, "Text", "Cancel");
-                content.AddAttribute(20, "Click", EventCallback.Factory.Create<MouseEventArgs>(this, new Action(Cancel)));
+                content.AddAttribute(20, "Click", EventCallback.Factory.Create<MouseEventArgs>(this, Cancel));
                 content.CloseComponent();
                 content.AddMarkupContent(21, "\r\n    ");
             }));

@@ -93,7 +93,7 @@ namespace GarlaTix.Client.Pages.SharedAuth
                     content.AddAttribute(10, "Icon", "file_download");
                     content.AddAttribute(11, "Text", "Export");
                     content.AddAttribute(12, "Style", "");
-                    content.AddAttribute(13, "Click", EventCallback.Factory.Create<MouseEventArgs>(this, new Func<Task>(ExportCSV)));
+                    content.AddAttribute(13, "Click", EventCallback.Factory.Create<MouseEventArgs>(this, ExportCSV));
                     content.CloseComponent();
                     content.CloseElement();
 
@@ -102,12 +102,12 @@ namespace GarlaTix.Client.Pages.SharedAuth
                     content.AddAttribute(16, "style", "text-align:end;");
                     content.AddMarkupContent(17, "<span style=\"padding-right:5px;\">Per Page:</span>");
                     content.OpenComponent<RadzenDropDown<int>>(18);
-                    content.AddAttribute(19, "Data", (IEnumerable)pageSizes);
+                    content.AddAttribute(19, "Data", pageSizes);
                     content.AddAttribute(20, "Style", "width: 75px; vertical-align: middle;padding-right:10px;");
-                    content.AddAttribute(21, "Change", EventCallback.Factory.Create<object>(this, new Func<Task>(OnPageSizeChange)));
+                    content.AddAttribute(21, "Change", EventCallback.Factory.Create<object>(this, OnPageSizeChange));
                     // The page size is bound two ways to options.pageSize, and the Change handler
                     // reloads the grid from its first page.
-                    content.AddAttribute(22, "Value", (object)options.pageSize);
+                    content.AddAttribute(22, "Value", options.pageSize);
                     content.AddAttribute(23, "ValueChanged", EventCallback.Factory.Create<int>(this, value => { options.pageSize = value; }));
                     content.AddAttribute(24, "ValueExpression", (Expression<Func<int>>)(() => options.pageSize));
                     content.CloseComponent();
@@ -116,7 +116,7 @@ namespace GarlaTix.Client.Pages.SharedAuth
                     content.AddAttribute(27, "Icon", "settings");
                     content.AddAttribute(28, "Text", "Settings");
                     content.AddAttribute(29, "Style", "");
-                    content.AddAttribute(30, "Click", EventCallback.Factory.Create<MouseEventArgs>(this, new Action(ToggleOptionsDialog)));
+                    content.AddAttribute(30, "Click", EventCallback.Factory.Create<MouseEventArgs>(this, ToggleOptionsDialog));
                     content.CloseComponent();
                     content.CloseElement();
 
@@ -142,7 +142,7 @@ namespace GarlaTix.Client.Pages.SharedAuth
                             panel.AddAttribute(44, "ButtonStyle", ButtonStyle.Danger);
                             panel.AddAttribute(45, "Text", "X");
                             panel.AddAttribute(46, "Style", "padding-left:6px;padding-right:6px;");
-                            panel.AddAttribute(47, "Click", EventCallback.Factory.Create<MouseEventArgs>(this, new Action(ToggleOptionsDialog)));
+                            panel.AddAttribute(47, "Click", EventCallback.Factory.Create<MouseEventArgs>(this, ToggleOptionsDialog));
                             panel.CloseComponent();
                             panel.CloseElement();
 
@@ -155,7 +155,7 @@ namespace GarlaTix.Client.Pages.SharedAuth
                             panel.OpenComponent<RadzenSwitch>(54);
                             // The grouping switch passes reInit true, because grouping changes the
                             // rows and the totals.
-                            panel.AddAttribute(55, "Change", EventCallback.Factory.Create<bool>(this, new Func<bool, Task>(args => OnSettingsChange(true))));
+                            panel.AddAttribute(55, "Change", EventCallback.Factory.Create<bool>(this, args => OnSettingsChange(true)));
                             panel.AddAttribute(56, "style", "vertical-align: middle;");
                             panel.AddAttribute(57, "Value", options.groupTransactions);
                             panel.AddAttribute(58, "ValueChanged", EventCallback.Factory.Create<bool>(this, value => { options.groupTransactions = value; }));
@@ -173,7 +173,7 @@ namespace GarlaTix.Client.Pages.SharedAuth
                                 panel.OpenElement(64, "div");
                                 panel.AddAttribute(65, "class", "col-sm-3");
                                 panel.OpenComponent<RadzenSwitch>(66);
-                                panel.AddAttribute(67, "Change", EventCallback.Factory.Create<bool>(this, new Func<bool, Task>(args => OnSettingsChange(false))));
+                                panel.AddAttribute(67, "Change", EventCallback.Factory.Create<bool>(this, args => OnSettingsChange(false)));
                                 panel.AddAttribute(68, "style", "vertical-align: middle;");
                                 panel.AddAttribute(69, "Value", options.showMerchantInfo);
                                 panel.AddAttribute(70, "ValueChanged", EventCallback.Factory.Create<bool>(this, value => { options.showMerchantInfo = value; }));
@@ -190,7 +190,7 @@ namespace GarlaTix.Client.Pages.SharedAuth
                             panel.OpenElement(76, "div");
                             panel.AddAttribute(77, "class", "col-sm-3");
                             panel.OpenComponent<RadzenSwitch>(78);
-                            panel.AddAttribute(79, "Change", EventCallback.Factory.Create<bool>(this, new Func<bool, Task>(args => OnSettingsChange(false))));
+                            panel.AddAttribute(79, "Change", EventCallback.Factory.Create<bool>(this, args => OnSettingsChange(false)));
                             panel.AddAttribute(80, "style", "vertical-align: middle;");
                             panel.AddAttribute(81, "Value", options.showCustomerNameCol);
                             panel.AddAttribute(82, "ValueChanged", EventCallback.Factory.Create<bool>(this, value => { options.showCustomerNameCol = value; }));
@@ -208,7 +208,7 @@ namespace GarlaTix.Client.Pages.SharedAuth
                             panel.OpenComponent<RadzenSwitch>(90);
                             // Including error transactions changes the row set, so it
                             // re-initializes.
-                            panel.AddAttribute(91, "Change", EventCallback.Factory.Create<bool>(this, new Func<bool, Task>(args => OnSettingsChange(true))));
+                            panel.AddAttribute(91, "Change", EventCallback.Factory.Create<bool>(this, args => OnSettingsChange(true)));
                             panel.AddAttribute(92, "style", "vertical-align: middle;");
                             panel.AddAttribute(93, "Value", options.showErrorTrans);
                             panel.AddAttribute(94, "ValueChanged", EventCallback.Factory.Create<bool>(this, value => { options.showErrorTrans = value; }));
@@ -227,7 +227,7 @@ namespace GarlaTix.Client.Pages.SharedAuth
                                 panel.OpenElement(100, "div");
                                 panel.AddAttribute(101, "class", "col-sm-3");
                                 panel.OpenComponent<RadzenSwitch>(102);
-                                panel.AddAttribute(103, "Change", EventCallback.Factory.Create<bool>(this, new Func<bool, Task>(args => OnSettingsChange(true))));
+                                panel.AddAttribute(103, "Change", EventCallback.Factory.Create<bool>(this, args => OnSettingsChange(true)));
                                 panel.AddAttribute(104, "style", "vertical-align: middle;");
                                 panel.AddAttribute(105, "Value", options.includeInactiveMerch);
                                 panel.AddAttribute(106, "ValueChanged", EventCallback.Factory.Create<bool>(this, value => { options.includeInactiveMerch = value; }));
@@ -254,10 +254,10 @@ namespace GarlaTix.Client.Pages.SharedAuth
                     content.AddAttribute(114, "PageSize", options.pageSize);
                     content.AddAttribute(115, "CellRender", new Action<DataGridCellRenderEventArgs<TransactionPubInfo>>(CellRender));
                     content.AddAttribute(116, "Count", transCount);
-                    content.AddAttribute(117, "LoadData", EventCallback.Factory.Create<LoadDataArgs>(this, new Func<LoadDataArgs, Task>(LoadData)));
+                    content.AddAttribute(117, "LoadData", EventCallback.Factory.Create<LoadDataArgs>(this, LoadData));
                     content.AddAttribute(118, "ExpandMode", DataGridExpandMode.Single);
                     content.AddAttribute(119, "RowRender", new Action<RowRenderEventArgs<TransactionPubInfo>>(RowRender));
-                    content.AddAttribute(120, "RowDoubleClick", EventCallback.Factory.Create<DataGridRowMouseEventArgs<TransactionPubInfo>>(this, new Func<DataGridRowMouseEventArgs<TransactionPubInfo>, Task>(OnRowClick)));
+                    content.AddAttribute(120, "RowDoubleClick", EventCallback.Factory.Create<DataGridRowMouseEventArgs<TransactionPubInfo>>(this, OnRowClick));
                     content.AddAttribute(121, "AllowColumnResize", true);
 
                     // related transactions:
@@ -324,7 +324,7 @@ namespace GarlaTix.Client.Pages.SharedAuth
                             subColumns.AddAttribute(162, "Template", (RenderFragment<TransactionPubInfo>)(subtrans => cell =>
                             {
                                 cell.OpenComponent<RadzenSplitButton>(163);
-                                cell.AddAttribute(164, "Click", EventCallback.Factory.Create<RadzenSplitButtonItem>(this, new Func<RadzenSplitButtonItem, Task>(args => ActionClick(args, subtrans))));
+                                cell.AddAttribute(164, "Click", EventCallback.Factory.Create<RadzenSplitButtonItem>(this, args => ActionClick(args, subtrans)));
                                 cell.AddAttribute(165, "Icon", "visibility");
                                 cell.AddAttribute(166, "ChildContent", (RenderFragment)(items =>
                                 {
@@ -388,7 +388,7 @@ namespace GarlaTix.Client.Pages.SharedAuth
                         {
                             cell.OpenComponent<RadzenButton>(204);
                             cell.AddAttribute(205, "Icon", "expand_more");
-                            cell.AddAttribute(206, "Click", EventCallback.Factory.Create<MouseEventArgs>(this, new Func<MouseEventArgs, Task>(args => ExpandRow(trans))));
+                            cell.AddAttribute(206, "Click", EventCallback.Factory.Create<MouseEventArgs>(this, args => ExpandRow(trans)));
                             // The button is shown only when the row has related transactions.
                             cell.AddAttribute(207, "Visible", trans.relatedTransactions != null && trans.relatedTransactions.Count() > 0);
                             cell.AddAttribute(208, "ButtonStyle", ButtonStyle.Light);
@@ -438,7 +438,7 @@ namespace GarlaTix.Client.Pages.SharedAuth
                             // data.
                             filter.AddAttribute(234, "FilterOptions", InitData.MerchantsFilterOptions);
                             filter.AddAttribute(235, "PropName", "Merchant.CompanyName");
-                            filter.AddAttribute(236, "OnFilterChange", EventCallback.Factory.Create<GridFilterChangeArgs>(this, new Func<GridFilterChangeArgs, Task>(args => FilterChanged(args))));
+                            filter.AddAttribute(236, "OnFilterChange", EventCallback.Factory.Create<GridFilterChangeArgs>(this, args => FilterChanged(args)));
                             filter.CloseComponent();
                         }));
                         columns.CloseComponent();
@@ -457,7 +457,7 @@ namespace GarlaTix.Client.Pages.SharedAuth
                         columns.AddAttribute(246, "FilterTemplate", (RenderFragment<RadzenDataGridColumn<TransactionPubInfo>>)(column => filter =>
                         {
                             filter.OpenComponent<GridCustomerFilter>(247);
-                            filter.AddAttribute(248, "OnFilterChange", EventCallback.Factory.Create<GridFilterChangeArgs>(this, new Func<GridFilterChangeArgs, Task>(args => FilterChanged(args))));
+                            filter.AddAttribute(248, "OnFilterChange", EventCallback.Factory.Create<GridFilterChangeArgs>(this, args => FilterChanged(args)));
                             filter.CloseComponent();
                         }));
                         columns.CloseComponent();
@@ -478,7 +478,7 @@ namespace GarlaTix.Client.Pages.SharedAuth
                             filter.OpenComponent<GridDropDownFilter>(259);
                             filter.AddAttribute(260, "FilterOptions", InitData.PaymentMethodFilterOptions);
                             filter.AddAttribute(261, "PropName", "PaymentMethod");
-                            filter.AddAttribute(262, "OnFilterChange", EventCallback.Factory.Create<GridFilterChangeArgs>(this, new Func<GridFilterChangeArgs, Task>(args => FilterChanged(args))));
+                            filter.AddAttribute(262, "OnFilterChange", EventCallback.Factory.Create<GridFilterChangeArgs>(this, args => FilterChanged(args)));
                             filter.CloseComponent();
                         }));
                         columns.CloseComponent();
@@ -493,7 +493,7 @@ namespace GarlaTix.Client.Pages.SharedAuth
                             filter.OpenComponent<GridDropDownFilter>(269);
                             filter.AddAttribute(270, "FilterOptions", InitData.TransTypeFilterOptions);
                             filter.AddAttribute(271, "PropName", "TransactionType");
-                            filter.AddAttribute(272, "OnFilterChange", EventCallback.Factory.Create<GridFilterChangeArgs>(this, new Func<GridFilterChangeArgs, Task>(args => FilterChanged(args))));
+                            filter.AddAttribute(272, "OnFilterChange", EventCallback.Factory.Create<GridFilterChangeArgs>(this, args => FilterChanged(args)));
                             filter.CloseComponent();
                         }));
                         columns.CloseComponent();
@@ -508,7 +508,7 @@ namespace GarlaTix.Client.Pages.SharedAuth
                             filter.OpenComponent<GridDropDownFilter>(279);
                             filter.AddAttribute(280, "FilterOptions", InitData.TransStatusFilterOptions);
                             filter.AddAttribute(281, "PropName", "TransactionStatus");
-                            filter.AddAttribute(282, "OnFilterChange", EventCallback.Factory.Create<GridFilterChangeArgs>(this, new Func<GridFilterChangeArgs, Task>(args => FilterChanged(args))));
+                            filter.AddAttribute(282, "OnFilterChange", EventCallback.Factory.Create<GridFilterChangeArgs>(this, args => FilterChanged(args)));
                             filter.CloseComponent();
                         }));
                         columns.CloseComponent();
@@ -542,7 +542,7 @@ namespace GarlaTix.Client.Pages.SharedAuth
                         columns.AddAttribute(295, "Template", (RenderFragment<TransactionPubInfo>)(trans => cell =>
                         {
                             cell.OpenComponent<RadzenSplitButton>(296);
-                            cell.AddAttribute(297, "Click", EventCallback.Factory.Create<RadzenSplitButtonItem>(this, new Func<RadzenSplitButtonItem, Task>(args => ActionClick(args, trans))));
+                            cell.AddAttribute(297, "Click", EventCallback.Factory.Create<RadzenSplitButtonItem>(this, args => ActionClick(args, trans)));
                             cell.AddAttribute(298, "Icon", "visibility");
                             cell.AddAttribute(299, "ChildContent", (RenderFragment)(items =>
                             {

@@ -88,7 +88,7 @@ namespace GarlaTix.Client.Shared.Pay
                 builder.OpenComponent<RadzenDropDown<string>>(17);
                 builder.AddAttribute(18, "Data", FieldEnums.PhoneCountryCodes);
                 builder.AddAttribute(19, "Style", "width:60px");
-                builder.AddAttribute(20, "Value", (object)searchInfo.strPhoneCountryCode);
+                builder.AddAttribute(20, "Value", searchInfo.strPhoneCountryCode);
                 builder.AddAttribute(21, "ValueChanged", EventCallback.Factory.Create<string>(this, value => searchInfo.strPhoneCountryCode = value));
                 builder.AddAttribute(22, "ValueExpression", (Expression<Func<string>>)(() => searchInfo.strPhoneCountryCode));
                 builder.CloseComponent();

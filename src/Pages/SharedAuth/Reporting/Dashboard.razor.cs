@@ -144,7 +144,7 @@ namespace GarlaTix.Client.Pages.SharedAuth.Reporting
             builder.AddAttribute(16, "TextProperty", "CompanyName");
             // Change fires after ValueChanged has stored the new selection, so LoadData sees the
             // updated value.
-            builder.AddAttribute(17, "Change", EventCallback.Factory.Create<object>(this, new Func<Task>(LoadData)));
+            builder.AddAttribute(17, "Change", EventCallback.Factory.Create<object>(this, LoadData));
             builder.AddAttribute(18, "Value", selectedMerchants);
             builder.AddAttribute(19, "ValueChanged", EventCallback.Factory.Create<IEnumerable<MerchantPubInfo>>(this, value => selectedMerchants = value));
             builder.AddAttribute(20, "ValueExpression", (Expression<Func<IEnumerable<MerchantPubInfo>>>)(() => selectedMerchants));
@@ -162,7 +162,7 @@ namespace GarlaTix.Client.Pages.SharedAuth.Reporting
             builder.AddAttribute(28, "Style", "width:300px");
             builder.AddAttribute(29, "Data", timeframes);
             builder.AddAttribute(30, "TextProperty", "name");
-            builder.AddAttribute(31, "Change", EventCallback.Factory.Create<object>(this, new Func<Task>(LoadData)));
+            builder.AddAttribute(31, "Change", EventCallback.Factory.Create<object>(this, LoadData));
             builder.AddAttribute(32, "Value", selectedTimeframe);
             builder.AddAttribute(33, "ValueChanged", EventCallback.Factory.Create<timeframeSelect>(this, value => selectedTimeframe = value));
             builder.AddAttribute(34, "ValueExpression", (Expression<Func<timeframeSelect>>)(() => selectedTimeframe));

@@ -88,9 +88,9 @@ namespace GarlaTix.Client.Pages.SharedAuth.Reporting
                         card.AddAttribute(16, "TextProperty", "name");
                         // ValueChanged stores the new selection before Change fires, so LoadData
                         // sees the newly chosen timeframe.
-                        card.AddAttribute(17, "Change", EventCallback.Factory.Create<object>(this, new Func<Task>(LoadData)));
-                        card.AddAttribute(18, "Value", (object)selectedTimeframe);
-                        card.AddAttribute(19, "ValueChanged", EventCallback.Factory.Create<timeframeSelect>(this, new Action<timeframeSelect>(value => { selectedTimeframe = value; })));
+                        card.AddAttribute(17, "Change", EventCallback.Factory.Create<object>(this, LoadData));
+                        card.AddAttribute(18, "Value", selectedTimeframe);
+                        card.AddAttribute(19, "ValueChanged", EventCallback.Factory.Create<timeframeSelect>(this, value => { selectedTimeframe = value; }));
                         card.AddAttribute(20, "ValueExpression", (Expression<Func<timeframeSelect>>)(() => selectedTimeframe));
                         card.CloseComponent();
 
@@ -101,26 +101,26 @@ namespace GarlaTix.Client.Pages.SharedAuth.Reporting
                         {
                             card.OpenComponent<RadzenDatePicker<DateTime>>(21);
                             card.AddAttribute(22, "ShowTime", true);
-                            card.AddAttribute(23, "Change", EventCallback.Factory.Create<DateTime?>(this, new Func<Task>(LoadData)));
+                            card.AddAttribute(23, "Change", EventCallback.Factory.Create<DateTime?>(this, LoadData));
                             card.AddAttribute(24, "HourFormat", "12");
                             card.AddAttribute(25, "DateFormat", "MM/dd/yyyy h:mm tt");
                             card.AddAttribute(26, "Style", "overflow:hidden;");
-                            card.AddAttribute(27, "Value", (object)customTimeframe.startDate);
+                            card.AddAttribute(27, "Value", customTimeframe.startDate);
                             // Pickers write straight into customTimeframe. That object is the
                             // selected item here, so LoadData reads the new dates through
                             // selectedTimeframe.
-                            card.AddAttribute(28, "ValueChanged", EventCallback.Factory.Create<DateTime>(this, new Action<DateTime>(value => { customTimeframe.startDate = value; })));
+                            card.AddAttribute(28, "ValueChanged", EventCallback.Factory.Create<DateTime>(this, value => { customTimeframe.startDate = value; }));
                             card.AddAttribute(29, "ValueExpression", (Expression<Func<DateTime>>)(() => customTimeframe.startDate));
                             card.CloseComponent();
 
                             card.OpenComponent<RadzenDatePicker<DateTime>>(30);
                             card.AddAttribute(31, "ShowTime", true);
-                            card.AddAttribute(32, "Change", EventCallback.Factory.Create<DateTime?>(this, new Func<Task>(LoadData)));
+                            card.AddAttribute(32, "Change", EventCallback.Factory.Create<DateTime?>(this, LoadData));
                             card.AddAttribute(33, "HourFormat", "12");
                             card.AddAttribute(34, "DateFormat", "MM/dd/yyyy h:mm tt");
                             card.AddAttribute(35, "Style", "overflow:hidden;");
-                            card.AddAttribute(36, "Value", (object)customTimeframe.endDate);
-                            card.AddAttribute(37, "ValueChanged", EventCallback.Factory.Create<DateTime>(this, new Action<DateTime>(value => { customTimeframe.endDate = value; })));
+                            card.AddAttribute(36, "Value", customTimeframe.endDate);
+                            card.AddAttribute(37, "ValueChanged", EventCallback.Factory.Create<DateTime>(this, value => { customTimeframe.endDate = value; }));
                             card.AddAttribute(38, "ValueExpression", (Expression<Func<DateTime>>)(() => customTimeframe.endDate));
                             card.CloseComponent();
                         }
@@ -136,7 +136,7 @@ namespace GarlaTix.Client.Pages.SharedAuth.Reporting
                 if (!loading)
                 {
                     content.OpenComponent<RadzenDataGrid<MerchantStatement>>(39);
-                    content.AddAttribute(40, "Data", (IEnumerable<MerchantStatement>)statements);
+                    content.AddAttribute(40, "Data", statements);
                     content.AddAttribute(41, "AllowSorting", true);
                     content.AddAttribute(42, "AllowFiltering", true);
                     content.AddAttribute(43, "FilterMode", FilterMode.Advanced);
