@@ -131,9 +131,7 @@ namespace GarlaTix.Client.Pages
 				var client = ClientFactory.CreateClient("QuadeRio.ServerAPIPub");
 				// shortname comes from the route, so it is escaped before it goes into the query
 				// string.
-				var merchant = await client.GetFromJsonAsync<MerchantPubInfo>("_api/pub/Merchant/SearchByName?strSearch=" + Uri.EscapeDataString(shortName));
-
-				return merchant;
+				return await client.GetFromJsonAsync<MerchantPubInfo>("_api/pub/Merchant/SearchByName?strSearch=" + Uri.EscapeDataString(shortName));
 			}
 			catch (Exception ex)
 			{

@@ -54,8 +54,7 @@ namespace GarlaTix.Client.Pages.Admin
             {
                 var result = await Http.PostAsJsonAsync("_api/Admin/AddFee/", fee);
                 // The response body is read as the new fee's id and becomes the dialog's result.
-                var tempResult = await result.Content.ReadFromJsonAsync<Guid>();
-                DialogService.Close(tempResult);
+                DialogService.Close(await result.Content.ReadFromJsonAsync<Guid>());
             }
             catch (Exception ex)
             {

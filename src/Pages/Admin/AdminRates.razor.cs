@@ -38,7 +38,7 @@ namespace GarlaTix.Client.Pages.Admin
 
         protected async Task AddPopup(MouseEventArgs args)
         {
-            var result = await DialogService.OpenAsync<AddRate>("Add Rate", null);
+            await DialogService.OpenAsync<AddRate>("Add Rate", null);
 
             // Refresh grid state
             await ratesGrid.Reload();

@@ -41,8 +41,8 @@ namespace GarlaTix.Client.Pages.Admin
 
             // Each list goes in its own request, so if the second post fails, the notification
             // list is already saved.
-            var res = await adminHttp.PostAsJsonAsync<List<string>>("/_api/admin/Settings/UpdateNotificationEmails/", NotificationEmails);
-            res = await adminHttp.PostAsJsonAsync<List<string>>("/_api/admin/Settings/UpdateReceiptEmails/", ReceiptEmails);
+            await adminHttp.PostAsJsonAsync<List<string>>("/_api/admin/Settings/UpdateNotificationEmails/", NotificationEmails);
+            await adminHttp.PostAsJsonAsync<List<string>>("/_api/admin/Settings/UpdateReceiptEmails/", ReceiptEmails);
         }
     }
 }

@@ -49,7 +49,7 @@ namespace GarlaTix.Client.Pages.Admin
         {
             // The dialog loads the merchant itself from MerchantUID; the returned result is not
             // used, so the grid reloads even when the dialog is cancelled.
-            var result = await DialogService.OpenAsync<EditMerchant>("Edit Merchant",
+            await DialogService.OpenAsync<EditMerchant>("Edit Merchant",
                 new Dictionary<string, object> { { "MerchantUID", args.MerchantUID } },
                 new DialogOptions() { Width = "85%" });
 
@@ -85,7 +85,7 @@ namespace GarlaTix.Client.Pages.Admin
         protected async System.Threading.Tasks.Task AddMerchant(MouseEventArgs args)
         {
             // No parameters are passed, so the dialog opens with no MerchantUID.
-            var result = await DialogService.OpenAsync<EditMerchant>("Add Merchant", null,
+            await DialogService.OpenAsync<EditMerchant>("Add Merchant", null,
                  new DialogOptions() { Width = "85%" });
 
             await InvokeAsync(() => { StateHasChanged(); });

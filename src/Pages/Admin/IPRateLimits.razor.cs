@@ -56,8 +56,7 @@ namespace GarlaTix.Client.Pages.Admin
         {
             var httpClient = ClientFactory.CreateClient("QuadeRio.ServerAPI");
 
-            List<PubIpRatePolicy> _PubIpRatePolicies = await httpClient.GetFromJsonAsync<List<PubIpRatePolicy>>("/_api/admin/IpRateRules/Get");
-            IpRatePolicies = _PubIpRatePolicies;
+            IpRatePolicies = await httpClient.GetFromJsonAsync<List<PubIpRatePolicy>>("/_api/admin/IpRateRules/Get");
         }
 
         List<PubIpRatePolicy> IpRatePolicies;

@@ -66,7 +66,7 @@ namespace GarlaTix.Client.Pages.Merchant
 					// string.
 					var trans = await httpClient.GetFromJsonAsync<TransactionPubInfo>("/_api/shared/Transactions/GetByUID?TransactionUID=" + Uri.EscapeDataString(transactionUID));
 					// Dialog result is not used; the merchant column is hidden on this page.
-					var dResult = await DialogService.OpenAsync<ViewTransaction>("View Transaction", new Dictionary<string, object>() { { "transaction", trans }, { "showMerchant", false } });
+					await DialogService.OpenAsync<ViewTransaction>("View Transaction", new Dictionary<string, object>() { { "transaction", trans }, { "showMerchant", false } });
 				}
 			}
 			catch (Exception ex)

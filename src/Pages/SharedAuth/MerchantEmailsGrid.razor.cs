@@ -36,8 +36,7 @@ namespace GarlaTix.Client.Pages.SharedAuth
         protected override async Task OnInitializedAsync()
         {   
             // Gives the EditForm a context before the first render. Validate later replaces it.
-            var x = new MerchantEmailContact();
-            editContext = new EditContext(x);
+            editContext = new EditContext(new MerchantEmailContact());
         }
 
         /// <summary>

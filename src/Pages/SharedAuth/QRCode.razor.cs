@@ -49,9 +49,7 @@ namespace GarlaTix.Client.Pages.SharedAuth
                 // image data.
                 var response = await client.GetAsync("/_api/shared/GetQRCode?payload="+Uri.EscapeDataString(url));
                 response.EnsureSuccessStatusCode();
-                var qrStr = await response.Content.ReadAsStringAsync();
-
-                return qrStr; 
+                return await response.Content.ReadAsStringAsync();
             }
                 catch (Exception ex) {
                 await error.HandleUnknownError(ex, true);

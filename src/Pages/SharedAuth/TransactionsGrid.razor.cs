@@ -1065,7 +1065,7 @@ namespace GarlaTix.Client.Pages.SharedAuth
         {
             try
             {
-                var result = await DialogService.OpenAsync<ReceiptView>("View Receipt", new Dictionary<string, object> { { "trans", trans }, { "showEmailPrintButtons", true } }, new DialogOptions() { Width = "75%" });
+                await DialogService.OpenAsync<ReceiptView>("View Receipt", new Dictionary<string, object> { { "trans", trans }, { "showEmailPrintButtons", true } }, new DialogOptions() { Width = "75%" });
             }
             catch (Exception ex)
             {

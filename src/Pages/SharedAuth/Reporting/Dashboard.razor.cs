@@ -305,9 +305,7 @@ namespace GarlaTix.Client.Pages.SharedAuth.Reporting
 
                     var response = await httpClient.PostAsJsonAsync($"/_api/shared/Transactions/Query/false", args);
 
-                    var responseContent = await response.Content.ReadFromJsonAsync<List<TransactionPubInfo>>();
-
-                    transactions = responseContent;
+                    transactions = await response.Content.ReadFromJsonAsync<List<TransactionPubInfo>>();
                 }
 
                 // Reached only when no exception is thrown; a failed request leaves loading true
