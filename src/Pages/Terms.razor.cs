@@ -19,7 +19,7 @@ namespace GarlaTix.Client.Pages
         /// Only the injected services are declared here; the page markup is static and does not
         /// call them.
         /// </summary>
-        [Inject] private HttpClient HttpError { get; set; }
+        [Inject] private HttpClient Http { get; set; }
         [Inject] private DialogService DialogService { get; set; }
         [Inject] private AuthenticationStateProvider AuthenticationStateProvider { get; set; }
     }

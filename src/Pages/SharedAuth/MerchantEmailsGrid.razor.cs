@@ -46,7 +46,7 @@ namespace GarlaTix.Client.Pages.SharedAuth
         /// </summary>
         public async Task<bool> Validate()
         {
-            bool yep = true;
+            bool allValid = true;
             
             foreach (var x in emails)
             {
@@ -57,11 +57,11 @@ namespace GarlaTix.Client.Pages.SharedAuth
                 editContext.AddDataAnnotationsValidation();
                 x.valid = editContext.Validate();
                 
-                if (!x.valid) {yep = false;}
+                if (!x.valid) {allValid = false;}
 
             }
 
-            return yep;
+            return allValid;
         }
 
         private async Task OnEmailChange() {
