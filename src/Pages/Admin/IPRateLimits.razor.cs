@@ -9,8 +9,6 @@ using System.Net;
 using System.Net.Http;
 using System.Net.Http.Json;
 using System.Threading.Tasks;
-using System.Net.Http;
-using System.Net.Http.Json;
 
 namespace GarlaTix.Client.Pages.Admin
 {

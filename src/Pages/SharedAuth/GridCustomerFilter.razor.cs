@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Text.Json;
 using System.Threading.Tasks;
 using Microsoft.AspNetCore.Components;
-using GarlaTix.Client.Repos;
 using QuadeRio.Shared;
 
 

@@ -4,7 +4,6 @@ using System.Linq;
 using System.Text.Json;
 using System.Threading.Tasks;
 using Microsoft.AspNetCore.Components;
-using GarlaTix.Client.Repos;
 using QuadeRio.Shared.Models;
 using QuadeRio.Shared;
 

@@ -10,7 +10,6 @@ using GarlaTix.Client.Shared;
 using System.Net.Http;
 using Radzen;
 using Radzen.Blazor;
-using static GarlaTix.Client.Shared.Util;
 using QuadeRio.Shared;
 using System.Linq;
 

@@ -14,7 +14,6 @@ using System.Text.Json;
 using System.Threading.Tasks;
 using QuadeRio.Shared;
 using GarlaTix.Client.Shared;
-using GarlaTix.Client.Pages.Transactions.ManageTransaction;
 using GarlaTix.Client.Pages.SharedAuth.Reporting.Charts;
 
 namespace GarlaTix.Client.Pages.SharedAuth.Reporting
