@@ -48,7 +48,7 @@ namespace GarlaTix.Client.Pages.Admin
             }
             
         }
-        protected async Task Form0Submit(Fee args)
+        protected async Task Submit(Fee args)
         {
             try
             {
@@ -63,7 +63,7 @@ namespace GarlaTix.Client.Pages.Admin
             }
         }
 
-        protected async Task Button2Click(Microsoft.AspNetCore.Components.Web.MouseEventArgs args)
+        protected async Task Cancel(Microsoft.AspNetCore.Components.Web.MouseEventArgs args)
         {
             // A null result tells the caller nothing was saved.
             DialogService.Close(null);
