@@ -194,15 +194,21 @@ namespace QuadeRio.Server
             return m;
         }
 
-        public static bool Valid(object o) => o != null && Validator.TryValidateObject(o, new ValidationContext(o), null, true);
+        public static bool Valid(object o) => o != null && ValidationError(o) == null;
+
+        /// <summary>The first message of the model's data annotations that it fails, or null when it passes them all.</summary>
+        public static string ValidationError(object o)
+        {
+            var errors = new List<ValidationResult>();
+            return Validator.TryValidateObject(o, new ValidationContext(o), errors, true) ? null : errors.First().ErrorMessage;
+        }
 
         /// <summary>Why the merchant cannot be saved, or null when it can.</summary>
         private static string MerchantRefusal(Store store, Merchant m)
         {
-            var errors = new List<ValidationResult>();
-            if (m == null || !Validator.TryValidateObject(m, new ValidationContext(m), errors, true))
+            if ((m == null ? "No merchant" : ValidationError(m)) is string error)
             {
-                return errors.FirstOrDefault()?.ErrorMessage ?? "No merchant";
+                return error;
             }
             object gateway = m.Gateway == "Nuvei" ? m.NuveiInfo : m.Gateway == "Base Commerce" ? m.BaseCommInfo : null;
             bool known = store.Read(d => d.Agents.Any(x => x.AgentUID == m.AgentUID)

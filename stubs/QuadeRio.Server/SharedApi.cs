@@ -1,7 +1,6 @@
 // Stands in for the missing QuadeRio API server: the signed-in calls (role Admin or Merchant, by
 // Bearer token) under _api/shared; a Merchant user sees only its assigned merchants
 // (Store.MerchantUIDsFor / MaySee). The transaction calls are in SharedTransactionsApi.cs.
-using System.ComponentModel.DataAnnotations;
 using System.Security.Claims;
 using QRCoder;
 using QuadeRio.Shared;
@@ -129,12 +128,7 @@ namespace QuadeRio.Server
 
         private static string UpdateRefusal(Store store, MerchantPubInfo p)
         {
-            var errors = new List<ValidationResult>();
-            if (!Validator.TryValidateObject(p, new ValidationContext(p), errors, true))
-            {
-                return errors.First().ErrorMessage;
-            }
-            return SettingsRefusal(store, p.ShortName, p.MerchantUID, p.MerchantFPInfo, p.EmailContacts);
+            return AdminApi.ValidationError(p) ?? SettingsRefusal(store, p.ShortName, p.MerchantUID, p.MerchantFPInfo, p.EmailContacts);
         }
 
         /// <summary>
