@@ -267,9 +267,12 @@ namespace GarlaTix.Tests
             page.WaitForAssertion(() => Assert.Equal(3, Rows(page).Count), Wait);
             Click(page, "Save");
 
-            await Eventually(async () => Assert.Equal(new[] { "ops@garlatix.test", "alerts@garlatix.test" },
-                await Get<List<string>>(site, "/_api/admin/Settings/GetNotificationEmails/")));
-            Assert.Equal(new[] { "receipts@garlatix.test" }, await Get<List<string>>(site, "/_api/admin/Settings/GetReceiptEmails/"));
+            // Save posts the two lists one after the other, so both are waited for.
+            await Eventually(async () =>
+            {
+                Assert.Equal(new[] { "ops@garlatix.test", "alerts@garlatix.test" }, await Get<List<string>>(site, "/_api/admin/Settings/GetNotificationEmails/"));
+                Assert.Equal(new[] { "receipts@garlatix.test" }, await Get<List<string>>(site, "/_api/admin/Settings/GetReceiptEmails/"));
+            });
         }
 
         [Fact]

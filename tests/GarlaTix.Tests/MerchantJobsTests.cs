@@ -269,9 +269,9 @@ namespace GarlaTix.Tests
             Choose(page, "Custom Dates");
             page.WaitForElements(".rz-datepicker input", Wait)[0].Change(DateTime.Today.AddDays(-90).ToString("MM/dd/yyyy h:mm tt"));
             page.WaitForAssertion(() => Assert.Equal(new[] { "Sunrise Bakery", "Harbor Auto Repair" }, Rows(page).Select(r => r.Split(" $")[0])), Wait);
-            page.FindAll(".rz-row-toggler")[0].Click();
+            page.WaitForAssertion(() => page.FindAll(".rz-row-toggler")[0].Click(), Wait);
             WaitFor(page, "Displayed: 7 of 7");
-            page.FindAll(".rz-row-toggler")[1].Click();
+            page.WaitForAssertion(() => page.FindAll(".rz-row-toggler")[1].Click(), Wait);
             WaitFor(page, "Displayed: 3 of 3");
             // Sunrise's orders are 230001 to 230009, Harbor's 230010 to 230013.
             // Sorted by Total, Sunrise's grid starts with 230009 ($36.32) and 230006 ($49.69).

@@ -14,13 +14,13 @@ namespace GarlaTix.Tests
         public static IRenderedComponent<TestHost> Render<T>(BunitContext ctx, Action<ComponentParameterCollectionBuilder<T>> parameters = null) where T : IComponent =>
             ctx.Render<TestHost>(p => p.AddChildContent(parameters ?? (_ => { })));
 
-        /// <summary>Clicks the first element of the selector whose text passes the test, once it is there.</summary>
-        public static void ClickOn(IRenderedComponent<TestHost> page, string selector, Func<string, bool> text)
-        {
-            IElement e = null;
-            page.WaitForAssertion(() => e = page.FindAll(selector).First(x => text(x.TextContent)), Wait);
-            e.Click();
-        }
+        /// <summary>
+        /// Clicks the first element of the selector whose text passes the test, once it is there. A
+        /// render between finding and clicking gives the element a new handler, so the click is
+        /// tried again on the element as it is then.
+        /// </summary>
+        public static void ClickOn(IRenderedComponent<TestHost> page, string selector, Func<string, bool> text) =>
+            page.WaitForAssertion(() => page.FindAll(selector).First(x => text(x.TextContent)).Click(), Wait);
 
         public static void Click(IRenderedComponent<TestHost> page, string text, string within = "") => ClickOn(page, within + " button", t => t.Contains(text));
 
